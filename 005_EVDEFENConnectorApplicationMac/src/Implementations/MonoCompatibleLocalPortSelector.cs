@@ -1,0 +1,34 @@
+using System.Net;
+using System.Net.Sockets;
+using FenleLio.Connector.Common.Interfaces;
+
+namespace EVDEFEN.Connector.ApplicationMac.Implementations
+{
+    public class MonoCompatibleLocalPortSelector : IRdpPortSelector
+    {
+        private const string HostIp = "127.0.0.1";
+
+        public int GetAvailablePort(int? startFrom = 1000)
+        {
+            var from = startFrom.Value;
+            int freePort;
+            for (var port = from; ; ++port)
+            {
+                freePort = port;
+                try
+                {
+                    IPAddress[] addrs = Dns.GetHostAddresses(HostIp);
+                    Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    s.Connect(addrs[0], freePort);
+                    s.Close();
+                }
+                catch
+                {
+                    break;
+                }
+            }
+
+            return freePort;
+        }
+    }
+}

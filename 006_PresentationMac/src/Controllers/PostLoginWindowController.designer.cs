@@ -1,0 +1,9 @@
+namespace PresentationMac.Controllers
+{
+    partial class PostLoginWindowController
+    {
+        void ReleaseDesignerOutlets()
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Foundation;
+
+namespace PresentationMac
+{
+    [Register("LoginWindowController")]
+    partial class LoginWindowController
+    {
+        void ReleaseDesignerOutlets()
+        {
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+
+using AppKit;
+using EVDEFEN.Connector.Application;
+using EVDEFEN.Connector.ApplicationMac;
+
+namespace PresentationMac {
+    static class MainClass {
+        static void Main(string[] args) {
+            try {
+                NSApplication.Init();
+                NSApplication.Main(args);
+            }
+            catch (Exception e) {
+                Exception logEx;
+                // The non-short-circuit | always runs TryInitLogger, even when logging is already
+                // set up; if logging cannot start, the original exception is rethrown.
+                if (!LogHelper.IsSetUp | !TGConnectorApp.TryInitLogger(out logEx)) {
+                    Console.WriteLine(logEx);
+                    throw e;
+                }
+
+                LogHelper.GetLogger("/Users/developer/Projects/FenlelioWindowsConnector/PresentationMac/Main.cs").Error(e);
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace FenleLio.Connector.Common.Enums
+{
+    public enum RelayTunnelState
+    {
+        Unset,
+        Active,
+        Closed
+    }
+}

@@ -1,0 +1,9 @@
+namespace FenleLio.Connector.Common.Enums
+{
+    public enum RelayType
+    {
+        Unset,
+        AzureRelay,
+        FenleLioRelay
+    }
+}

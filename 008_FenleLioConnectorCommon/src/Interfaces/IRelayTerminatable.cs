@@ -1,0 +1,7 @@
+namespace FenleLio.Connector.Common.Interfaces
+{
+    public interface IRelayTerminatable
+    {
+        void Terminate();
+    }
+}
