@@ -19,7 +19,7 @@ namespace FenleLio.Connector.TgRelay.Tunnel
     public class TgRelayTunnel : IRelayTunnel, IRelayTerminatable
     {
         /// <summary>
-        /// Three minutes; TunnelState reports Dead once the last recorded activity is older than
+        /// Three minutes; TunnelState reports Closed once the last recorded activity is older than
         /// this.
         /// </summary>
         private const int TIME_SPAN_OF_TOLERATED_INACTIVITY_WITHIN_TUNNEL_IN_SECONDS = 180;
@@ -39,13 +39,13 @@ namespace FenleLio.Connector.TgRelay.Tunnel
             get
             {
                 // Terminate sets the timestamp to DateTime.MinValue, so after it this test always
-                // reports Dead.
+                // reports Closed.
                 if ((DateTime.Now - _lastRecordedActivity).TotalSeconds > TIME_SPAN_OF_TOLERATED_INACTIVITY_WITHIN_TUNNEL_IN_SECONDS)
                 {
-                    return RelayTunnelState.Dead;
+                    return RelayTunnelState.Closed;
                 }
 
-                return RelayTunnelState.Alive;
+                return RelayTunnelState.Active;
             }
         }
 
@@ -144,7 +144,7 @@ namespace FenleLio.Connector.TgRelay.Tunnel
             var retryCounter = 0;
             while (true)
             {
-                // Refreshed on every attempt so retrying keeps the tunnel reported Alive.
+                // Refreshed on every attempt so retrying keeps the tunnel reported Active.
                 _lastRecordedActivity = DateTime.Now;
 
                 try

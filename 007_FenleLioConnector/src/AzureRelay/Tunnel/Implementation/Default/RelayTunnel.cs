@@ -28,7 +28,7 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
             _server = new TcpListener(new IPEndPoint(IPAddress.Loopback, localPort));
             _server.Start();
 
-            TunnelState = RelayTunnelState.ReadyToConnect;
+            TunnelState = RelayTunnelState.Active;
             while (true)
             {
                 var localTcpClient = _server.AcceptTcpClient();
@@ -82,7 +82,7 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
                 else
                 {
                     RelayWatchdog.ConnectionTerminated();
-                    TunnelState = RelayTunnelState.Terminating;
+                    TunnelState = RelayTunnelState.Closed;
                     socketState.Dispose();
                 }
 
@@ -91,7 +91,7 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
             {
                 LogHelper.LogError(e);
                 socketState.Dispose();
-                TunnelState = RelayTunnelState.Terminating;
+                TunnelState = RelayTunnelState.Closed;
             }
         }
 
@@ -125,7 +125,7 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
                     lastException = e;
                     if (i == retries)
                     {
-                        TunnelState = RelayTunnelState.Terminating;
+                        TunnelState = RelayTunnelState.Closed;
                         throw new RelayConnectionException("Couldn't connect to tunnel", exceptions.Values);
                     }
                     Thread.Sleep(500);
@@ -137,7 +137,7 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
 
         public void Terminate()
         {
-            TunnelState = RelayTunnelState.Terminating;
+            TunnelState = RelayTunnelState.Closed;
             _server?.Stop();
             _localClient?.Close();
             _remoteClient?.Dispose();

@@ -27,7 +27,7 @@ namespace FenleLio.Connector.Relay.Implementation.Implementations.Relay.Windows7
             _server = new TcpListener(new IPEndPoint(IPAddress.Loopback, localPort));
             _server.Start();
 
-            TunnelState = RelayTunnelState.ReadyToConnect;
+            TunnelState = RelayTunnelState.Active;
             while (true)
             {
                 var localTcpClient = _server.AcceptTcpClient();
@@ -74,7 +74,7 @@ namespace FenleLio.Connector.Relay.Implementation.Implementations.Relay.Windows7
                 else
                 {
                     RelayWatchdog.ConnectionTerminated();
-                    TunnelState = RelayTunnelState.Terminating;
+                    TunnelState = RelayTunnelState.Closed;
                     socketState.Dispose();
                 }
             }
@@ -82,7 +82,7 @@ namespace FenleLio.Connector.Relay.Implementation.Implementations.Relay.Windows7
             {
                 LogHelper.LogError(e);
                 socketState.Dispose();
-                TunnelState = RelayTunnelState.Terminating;
+                TunnelState = RelayTunnelState.Closed;
             }
         }
 
@@ -105,7 +105,7 @@ namespace FenleLio.Connector.Relay.Implementation.Implementations.Relay.Windows7
                 if (e.RawData.Length == 0 || !rdpSocket.Connected)
                 {
                     ws.Close();
-                    TunnelState = RelayTunnelState.Terminating;
+                    TunnelState = RelayTunnelState.Closed;
                 }
 
                 // receive message and resend to rdp
@@ -117,7 +117,7 @@ namespace FenleLio.Connector.Relay.Implementation.Implementations.Relay.Windows7
 
         public void Terminate()
         {
-            TunnelState = RelayTunnelState.Terminating;
+            TunnelState = RelayTunnelState.Closed;
             _server?.Stop();
             _localClient?.Close();
             _relayConnection?.Close();

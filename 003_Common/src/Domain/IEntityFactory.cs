@@ -1,0 +1,9 @@
+namespace Common.Domain
+{
+    /// <summary>
+    /// Marks a factory that creates domain entities.
+    /// </summary>
+    public interface IEntityFactory
+    {
+    }
+}
