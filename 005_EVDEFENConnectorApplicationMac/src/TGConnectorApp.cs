@@ -12,7 +12,6 @@ using FenleLio.Connector.Common.Interfaces;
 using System.IO;
 using NLog;
 using Foundation;
-using AppKit;
 
 namespace EVDEFEN.Connector.ApplicationMac
 {

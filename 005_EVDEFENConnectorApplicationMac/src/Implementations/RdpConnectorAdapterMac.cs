@@ -6,9 +6,9 @@ using EVDEFEN.Connector.Application.Context;
 using EVDEFEN.Connector.Application.Relay.Tunnel;
 using EVDEFEN.Connector.Application.Rdp;
 using EVDEFEN.Connector.Application.RdpConfiguration;
-using EVDEFEN.Connector.Application.ServerSideLogging;
 using EVDEFEN.Connector.Application.WebSiteSyncronization.Pulse;
 using FenleLio.Connector.Common.Exceptions;
+using FenleLio.Connector.Core.Application.ServerSideLogging;
 using FenleLio.Connector.Tunnel.Core;
 using FenleLio.Connector.Tunnel.Core.Dto;
 using NLog;
@@ -82,8 +82,8 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
                     {
                         logger.Error(relayEx, $"RDP connection error");
                         var excMessage = ConstructExceptionMessage(relayEx);
-                        ServerSideLogginService.ConnectorError(relayEx.MachineId, relayEx.UserId,
-                            relayEx.HybridConnectionId, excMessage, relayEx.StackTrace, connectionParameters.WebSiteHost);
+                        await ServerSideLogginService.ConnectorErrorAsync(relayEx.MachineId, relayEx.UserId,
+                            relayEx.HybridConnectionId, excMessage, relayEx.StackTrace, connectionParameters.WebSiteHost).ConfigureAwait(false);
                     }
                     catch (CredentialsReceiveException crEx)
                     {

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace EVDEFEN.Connector.Application.Rdp
+{
+    public interface IRdpConnectorAdapter
+    {
+        Task EstablishConnectionAsync(RdpConnectionParameters parameters);
+    }
+}
