@@ -22,7 +22,7 @@ namespace Connector.Tests
     public sealed class StandIns : IDisposable
     {
         private readonly Process _webService;
-        public readonly int ServicePort, WebSitePort, RelayPort;
+        public readonly int ServicePort, WebSitePort, RelayPort, HybridConnectionPort;
         public readonly string RdpClientRecords = Path.Combine(Path.GetTempPath(), "rdp-client-" + Guid.NewGuid().ToString("N"));
         public readonly HttpClient Service;
         public readonly IUnityContainer Container = new UnityContainer();
@@ -38,15 +38,15 @@ namespace Connector.Tests
             Environment.SetEnvironmentVariable("RDP_CLIENT_RECORDS", RdpClientRecords);
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
-            var ports = Enumerable.Range(0, 4).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
+            var ports = Enumerable.Range(0, 5).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
             ports.ForEach(p => p.Start());
             var numbers = ports.Select(p => ((IPEndPoint)p.LocalEndpoint).Port).ToArray();
             ports.ForEach(p => p.Stop());
-            (ServicePort, WebSitePort, RelayPort) = (numbers[0], numbers[1], numbers[2]);
+            (ServicePort, WebSitePort, RelayPort, HybridConnectionPort) = (numbers[0], numbers[1], numbers[2], numbers[4]);
 
             var webService = Path.Combine(stubs, "WebService", "bin", bin.Parent.Name, "net10.0", "WebService.dll");
             _webService = Process.Start(new ProcessStartInfo("dotnet",
-                $"\"{webService}\" --ServicePort={ServicePort} --WebSitePort={WebSitePort} --RelayPort={RelayPort} --RdpPort={numbers[3]}")
+                $"\"{webService}\" --ServicePort={ServicePort} --WebSitePort={WebSitePort} --RelayPort={RelayPort} --RdpPort={numbers[3]} --HybridConnectionPort={HybridConnectionPort}")
             { UseShellExecute = false });
             Service = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{ServicePort}/") };
             WaitFor(() => Service.GetAsync("test/records").Result.IsSuccessStatusCode);
@@ -80,12 +80,17 @@ namespace Connector.Tests
             }
         }
 
-        public async Task<Uri> MakeConnection(object request)
+        public async Task<Uri> MakeConnection(object request) => new Uri((string)(await MakeConnectionWithIds(request))["connectorUri"]);
+
+        /// <summary>
+        /// The connector URI and the hybrid connection id of a new connection.
+        /// </summary>
+        public async Task<JObject> MakeConnectionWithIds(object request)
         {
             var response = await Service.PostAsync("test/connections",
                 new StringContent(JObject.FromObject(request).ToString(), Encoding.UTF8, "application/json"));
             response.EnsureSuccessStatusCode();
-            return new Uri((string)JObject.Parse(await response.Content.ReadAsStringAsync())["connectorUri"]);
+            return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
 
         public JArray Records() => JArray.Parse(Service.GetStringAsync("test/records").Result);

@@ -1,11 +1,13 @@
 // Stand-in for the remote-desktop web service that the connector talks to, for tests on this
 // machine: the website host over HTTPS (connection credentials, RDP configuration, pulses and
-// connector activity), the service's TLS relay and an RDP host that answers what it receives.
+// connector activity), the service's TLS relay, the Azure Relay hybrid-connection endpoint over
+// WSS and an RDP host behind both relays that answers what it receives.
 // Users come from data.json beside it; connections are made by the test run through /test routes.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -19,6 +21,7 @@ var servicePort = Port("ServicePort");
 var webSitePort = Port("WebSitePort");
 var relayPort = Port("RelayPort");
 var rdpPort = Port("RdpPort");
+var hybridConnectionPort = Port("HybridConnectionPort");
 
 var certificate = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(AppContext.BaseDirectory, "localhost.pfx"), null);
 var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")));
@@ -30,8 +33,10 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 {
     kestrel.Listen(IPAddress.Loopback, servicePort);
     kestrel.Listen(IPAddress.Loopback, webSitePort, listen => listen.UseHttps(certificate));
+    kestrel.Listen(IPAddress.Loopback, hybridConnectionPort, listen => listen.UseHttps(certificate));
 });
 var app = builder.Build();
+app.UseWebSockets();
 var service = $"*:{servicePort}";
 var webSite = $"*:{webSitePort}";
 
@@ -47,7 +52,10 @@ Connection MakeConnection(JsonObject request)
         Guid.NewGuid(),
         (string)request["login"],
         (string)request["password"],
-        (string)request["appName"]);
+        (string)request["appName"],
+        (string)request["relay"] == "azure",
+        (string)request["relayKeyName"] ?? "RootManageSharedAccessKey",
+        (string)request["relayKey"] ?? (string)data["relayKeys"]["RootManageSharedAccessKey"]);
     connections[connection.Id] = connection;
     return connection;
 }
@@ -58,7 +66,10 @@ string ConnectorUri(Connection connection) =>
 
 // For the test run: make a connection and read what the website recorded.
 app.MapPost("/test/connections", (JsonObject request) =>
-    Results.Json(new { connectorUri = ConnectorUri(MakeConnection(request)) })).RequireHost(service);
+{
+    var connection = MakeConnection(request);
+    return Results.Json(new { connectorUri = ConnectorUri(connection), hybridConnectionId = connection.HybridConnectionId });
+}).RequireHost(service);
 app.MapGet("/test/records", () => Results.Json(records.ToArray())).RequireHost(service);
 
 // The website host.
@@ -74,8 +85,15 @@ app.MapGet("/api/Connectors/GetConnectionCredentials", (string connectionId) =>
         ["HybridConnectionId"] = connection.HybridConnectionId,
         ["Login"] = connection.Login,
         ["Password"] = connection.Password,
-        ["FenleLioRelayPublicAddress"] = $"localhost:{relayPort}"
     };
+    if (connection.AzureRelay)
+    {
+        credentials["RelayNameSpace"] = $"localhost:{hybridConnectionPort}";
+        credentials["RelayKeyName"] = connection.RelayKeyName;
+        credentials["RelayKey"] = connection.RelayKey;
+    }
+    else
+        credentials["FenleLioRelayPublicAddress"] = $"localhost:{relayPort}";
     return Results.Json(new { credentials = Encrypt(credentials.ToJsonString(), connection.DecryptionKey) });
 }).RequireHost(webSite);
 
@@ -107,6 +125,46 @@ _ = ServeTcp(relayPort, async client =>
     await Task.WhenAny(tls.CopyToAsync(rdpStream), rdpStream.CopyToAsync(tls));
 });
 
+// The Azure Relay hybrid-connection endpoint: checks the SAS token, then pipes binary messages to
+// the RDP host.
+app.Map("/$hc/{path}", async (HttpContext context, string path) =>
+{
+    var connection = connections.Values.FirstOrDefault(c => c.HybridConnectionId.ToString() == path);
+    var accepted = context.WebSockets.IsWebSocketRequest && context.Request.Query["sb-hc-action"] == "connect" &&
+        !string.IsNullOrEmpty(context.Request.Query["sb-hc-id"]) && connection != null &&
+        SasTokenIsValid(context.Request.Query["sb-hc-token"], path, (string)data["relayKeys"][connection.RelayKeyName]);
+    Record("hybridConnection", new JsonObject { ["path"] = path, ["accepted"] = accepted });
+    if (!accepted)
+    {
+        context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+        return;
+    }
+
+    using var webSocket = await context.WebSockets.AcceptWebSocketAsync();
+    using var rdpHost = new TcpClient();
+    await rdpHost.ConnectAsync(IPAddress.Loopback, rdpPort);
+    var rdpStream = rdpHost.GetStream();
+    var toRdpHost = Task.Run(async () =>
+    {
+        var buffer = new byte[65536];
+        while (true)
+        {
+            var received = await webSocket.ReceiveAsync(buffer, CancellationToken.None);
+            if (received.MessageType == WebSocketMessageType.Close)
+                return;
+            await rdpStream.WriteAsync(buffer.AsMemory(0, received.Count));
+        }
+    });
+    var fromRdpHost = Task.Run(async () =>
+    {
+        var buffer = new byte[65536];
+        int count;
+        while ((count = await rdpStream.ReadAsync(buffer)) > 0)
+            await webSocket.SendAsync(buffer.AsMemory(0, count), WebSocketMessageType.Binary, true, CancellationToken.None);
+    });
+    await Task.WhenAny(toRdpHost, fromRdpHost);
+}).RequireHost($"*:{hybridConnectionPort}");
+
 // The RDP host behind the relays: answers what it receives.
 _ = ServeTcp(rdpPort, async client =>
 {
@@ -134,6 +192,26 @@ async Task ServeTcp(int port, Func<TcpClient, Task> serve)
     }
 }
 
+// "SharedAccessSignature sr={URL-encoded resource}&sig={signature}&se={expiry}&skn={key name}":
+// the signature is the HMAC-SHA256 of the URL-encoded resource, a newline and the expiry, with the
+// key; the resource ends in the hybrid connection's path and the expiry is still ahead.
+static bool SasTokenIsValid(string token, string path, string key)
+{
+    const string prefix = "SharedAccessSignature ";
+    if (token == null || !token.StartsWith(prefix) || key == null)
+        return false;
+
+    var fields = token[prefix.Length..].Split('&').Select(f => f.Split('=', 2)).Where(f => f.Length == 2).ToDictionary(f => f[0], f => f[1]);
+    if (!fields.TryGetValue("sr", out var resource) || !fields.TryGetValue("sig", out var signature) ||
+        !fields.TryGetValue("se", out var expiry) || !long.TryParse(expiry, out var expirySeconds) ||
+        DateTimeOffset.FromUnixTimeSeconds(expirySeconds) < DateTimeOffset.UtcNow ||
+        !WebUtility.UrlDecode(resource).EndsWith("/" + path))
+        return false;
+
+    var expected = HMACSHA256.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(resource + "\n" + expiry));
+    return Convert.ToBase64String(expected) == WebUtility.UrlDecode(signature);
+}
+
 static async Task<string> ReadLine(Stream stream)
 {
     var line = new List<byte>();
@@ -155,4 +233,5 @@ static string Encrypt(string text, string key)
     return Convert.ToBase64String(aes.EncryptCbc(Encoding.Unicode.GetBytes(text), aes.IV));
 }
 
-record Connection(string Id, string DecryptionKey, Guid MachineId, Guid UserId, Guid HybridConnectionId, string Login, string Password, string AppName);
+record Connection(string Id, string DecryptionKey, Guid MachineId, Guid UserId, Guid HybridConnectionId, string Login, string Password, string AppName,
+    bool AzureRelay, string RelayKeyName, string RelayKey);

@@ -95,6 +95,8 @@ namespace FenleLio.Connector.Relay.Implementation.Implementations.Relay.Windows7
             Uri clientUri = HybridConnectionUtility.BuildUri(endpoint.Host, endpoint.Port, endpoint.AbsolutePath, endpoint.Query, "connect", Guid.NewGuid().ToString());
 
             WebSocket ws = new WebSocket(clientUri.AbsoluteUri);
+            // websocket-sharp offers only SSL 3 and TLS 1.0 by default, which the relay refuses.
+            ws.SslConfiguration.EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12;
             ws.Connect();
 
             // Relay-to-RDP traffic is pushed by the websocket-sharp message event rather than by a
