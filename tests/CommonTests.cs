@@ -11,6 +11,8 @@ using Xunit;
 
 namespace Connector.Tests
 {
+    // In the stand-ins' collection, so that the service root is set before HttpClientProvider reads it.
+    [Collection("stand-ins")]
     public class CommonTests
     {
         private class RolesHolder

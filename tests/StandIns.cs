@@ -8,7 +8,13 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Application.Services;
+using Common;
 using EVDEFEN.Connector.ApplicationMac;
+using FenleLio.WindowsConnector.Application.Services.Credentials;
+using FenleLio.WindowsConnector.Application.User;
+using FenleLio.WindowsConnector.Infrastructure;
+using PresentationMac.Services;
 using Newtonsoft.Json.Linq;
 using Unity;
 using Xunit;
@@ -25,7 +31,7 @@ namespace Connector.Tests
         public readonly int ServicePort, WebSitePort, RelayPort, HybridConnectionPort;
         public readonly string RdpClientRecords = Path.Combine(Path.GetTempPath(), "rdp-client-" + Guid.NewGuid().ToString("N"));
         public readonly HttpClient Service;
-        public readonly IUnityContainer Container = new UnityContainer();
+        public readonly IUnityContainer Container;
 
         public StandIns()
         {
@@ -51,7 +57,21 @@ namespace Connector.Tests
             Service = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{ServicePort}/") };
             WaitFor(() => Service.GetAsync("test/records").Result.IsSuccessStatusCode);
 
+            Environment.SetEnvironmentVariable("FENLELIO_SERVICE_ROOT", Service.BaseAddress.ToString());
+            Container = DependencyRegistrar.ConfigureContainer();
             TGConnectorApp.Init(Container);
+            Container.Resolve<HttpClientProvider>().RuntimePlatform = "MacOSConnector";
+            Container.RegisterType<IEncryption, EncryptionMac>().RegisterType<ICredentialsManager, CredentialsManagerMac>();
+        }
+
+        /// <summary>
+        /// The user check, then sign-in, as the login views run them.
+        /// </summary>
+        public async Task<UserDto> SignIn(string email, string password, string code, bool rememberMe = false)
+        {
+            var users = Container.Resolve<IUserService>();
+            await users.PerformSigninValidationWithCheckAsync(email);
+            return await users.LoginUserAsync(new LoginModel { UserName = email, Password = password, UserMfa = code, RememberMe = rememberMe });
         }
 
         private static void Run(string program, string arguments)

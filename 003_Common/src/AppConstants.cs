@@ -1,12 +1,15 @@
+using System;
+
 namespace Common
 {
     public class AppConstants
     {
-        public static readonly string MfaResetUrl = $"{BaseUrl}/appLogin?email=";
         /// <summary>
-        /// Service root address. It ends with a slash, and MfaResetUrl is built from it.
+        /// Service root address. It ends with a slash, and MfaResetUrl is built from it. The
+        /// FENLELIO_SERVICE_ROOT environment variable overrides it.
         /// </summary>
-        public const string BaseUrl = "https://app.fenlelio.example/";
+        public static readonly string BaseUrl = Environment.GetEnvironmentVariable("FENLELIO_SERVICE_ROOT") ?? "https://app.fenlelio.example/";
+        public static readonly string MfaResetUrl = $"{BaseUrl}/appLogin?email=";
         public const double MfaRequestTimeout = 0.5;
     }
 }

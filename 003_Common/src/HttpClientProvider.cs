@@ -13,7 +13,7 @@ namespace Common
 
         static HttpClientProvider()
         {
-            _baseUri = new Uri("https://app.portal.example/");
+            _baseUri = new Uri(AppConstants.BaseUrl);
         }
 
         public HttpClientProvider(HttpClientHandler httpHandler)

@@ -1,5 +1,6 @@
 // Stand-in for the remote-desktop web service that the connector talks to, for tests on this
-// machine: the website host over HTTPS (connection credentials, RDP configuration, pulses and
+// machine: the service root over HTTP (sign-in, account, machines, apps, encryption, connectors,
+// pane rules; a session cookie from auth/authenticateuser), the website host over HTTPS (connection credentials, RDP configuration, pulses and
 // connector activity), the service's TLS relay, the Azure Relay hybrid-connection endpoint over
 // WSS and an RDP host behind both relays that answers what it receives.
 // Users come from data.json beside it; connections are made by the test run through /test routes.
@@ -14,6 +15,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Mvc;
 
 var builder = WebApplication.CreateBuilder(args);
 int Port(string name) => int.Parse(builder.Configuration[name] ?? throw new ArgumentException($"--{name}=PORT is missing"));
@@ -26,6 +28,11 @@ var hybridConnectionPort = Port("HybridConnectionPort");
 var certificate = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(AppContext.BaseDirectory, "localhost.pfx"), null);
 var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")));
 var connections = new ConcurrentDictionary<string, Connection>();
+var sessions = new ConcurrentDictionary<string, JsonNode>();
+var failedSignIns = new ConcurrentDictionary<string, int>();
+var eulaAccepted = new ConcurrentDictionary<string, bool>();
+var lastConnectorUri = new ConcurrentDictionary<string, DateTime>();
+var encryptionKey = RandomNumberGenerator.GetBytes(32);
 var records = new ConcurrentQueue<JsonObject>();
 
 builder.Logging.ClearProviders();
@@ -72,8 +79,146 @@ app.MapPost("/test/connections", (JsonObject request) =>
 }).RequireHost(service);
 app.MapGet("/test/records", () => Results.Json(records.ToArray())).RequireHost(service);
 
+app.MapPost("/test/expire-sessions", () => sessions.Clear()).RequireHost(service);
+
+// The service root.
+JsonNode FindUser(string email) => data["users"].AsArray().FirstOrDefault(u => string.Equals((string)u["email"], email, StringComparison.OrdinalIgnoreCase));
+string[] RolesOf(JsonNode user) => user["roles"].AsArray().Select(r => (string)r).ToArray();
+bool HasAnyRole(JsonNode user, params string[] roles) => RolesOf(user).Intersect(roles).Any();
+JsonNode SessionUser(HttpContext context) =>
+    context.Request.Cookies.TryGetValue("session", out var id) && sessions.TryGetValue(id, out var user) ? user : null;
+IResult ForUser(HttpContext context, Func<JsonNode, IResult> answer) =>
+    SessionUser(context) is { } user ? answer(user) : Results.Unauthorized();
+JsonArray List(JsonNode user, string name) => user[name]?.AsArray() ?? new JsonArray();
+string[] techRoles = { "MSPTechnician", "MspTechLimited", "MspTechRestricted" };
+
+app.MapPost("/auth/performsigninvalidation", ([FromForm] string domainusername) =>
+    FindUser(domainusername) is { } user
+        ? Results.Json(new { UserId = (Guid)user["id"], ArePushNotificationsEnabled = true, IsMfaPinSetup = user["mfaCode"] != null, IsFreeDomain = false, Roles = RolesOf(user) })
+        : Results.BadRequest()).DisableAntiforgery().RequireHost(service);
+app.MapGet("/api/auth/mfa/IsMfaSetuped", (string email) =>
+    FindUser(email) is { } user ? Results.Json(user["mfaCode"] != null) : Results.BadRequest()).RequireHost(service);
+app.MapGet("/api/auth/mfa/IsPhoneSetuped", (string email) =>
+    FindUser(email) is { } user ? Results.Json(user["phone"] != null) : Results.BadRequest()).RequireHost(service);
+
+// Errors for a wrong email, password or code; after three of them WrongInputsCountExceeded; a
+// user who may not sign in gets CanLogin false.
+app.MapPost("/auth/authenticateuser", (HttpContext context, [FromForm] string username, [FromForm] string password, [FromForm] string mfapin) =>
+{
+    var user = FindUser(username);
+    if (user == null)
+        return Results.Json(new { CanLogin = true, WrongInputsCountExceeded = false, Errors = "Invalid email, password or code" });
+    var key = (string)user["email"];
+    if (failedSignIns.GetValueOrDefault(key) >= 3)
+        return Results.Json(new { CanLogin = true, WrongInputsCountExceeded = true, Errors = "" });
+    if ((bool?)user["canLogin"] == false)
+        return Results.Json(new { CanLogin = false, WrongInputsCountExceeded = false, Errors = "" });
+    if ((string)user["password"] != password || (string)user["mfaCode"] != mfapin)
+    {
+        failedSignIns.AddOrUpdate(key, 1, (_, count) => count + 1);
+        return Results.Json(new { CanLogin = true, WrongInputsCountExceeded = false, Errors = "Invalid email, password or code" });
+    }
+
+    failedSignIns.TryRemove(key, out _);
+    var session = Guid.NewGuid().ToString("N");
+    sessions[session] = user;
+    context.Response.Cookies.Append("session", session);
+    return Results.Json(new { CanLogin = true, WrongInputsCountExceeded = false, Errors = "" });
+}).DisableAntiforgery().RequireHost(service);
+
+app.MapPost("/auth/logout", (HttpContext context) =>
+    ForUser(context, _ => Results.Json(sessions.TryRemove(context.Request.Cookies["session"], out _)))).RequireHost(service);
+app.MapPost("/auth/sendsigninnotification", ([FromForm] Guid userId) =>
+    data["users"].AsArray().Any(u => (Guid)u["id"] == userId) ? Results.Ok() : Results.BadRequest()).DisableAntiforgery().RequireHost(service);
+
+app.MapGet("/api/Account/GetInitialUserData", (HttpContext context) => ForUser(context, user => Results.Json(new
+{
+    Id = (Guid)user["id"],
+    Roles = RolesOf(user),
+    Email = (string)user["email"],
+    DisplayName = (string)user["email"],
+    IsMfaActive = user["mfaCode"] != null,
+    IsEulaAccepted = eulaAccepted.GetValueOrDefault((string)user["email"]),
+    PersonalMachineLimit = (long?)user["personalMachineLimit"] ?? 0
+}))).RequireHost(service);
+app.MapPost("/api/Account/UpdateUserEula", (HttpContext context, bool eula) =>
+    ForUser(context, user => { eulaAccepted[(string)user["email"]] = eula; return Results.Ok(); })).RequireHost(service);
+app.MapGet("/api/panerules/DisplayCustomerMachines", (HttpContext context) =>
+    ForUser(context, user => Results.Json((bool?)user["displayCustomerMachines"] ?? false))).RequireHost(service);
+
+IResult Machines(HttpContext context, Func<JsonNode, bool> allowed, string list = "machines") => ForUser(context, user => allowed(user)
+    ? Results.Json(List(user, list).Select(m => new { Id = (Guid)m["id"], Hostname = (string)m["hostname"], Ip = (string)m["ip"], DNSDomainName = (string)m["domain"], IsActive = (bool)m["isActive"] }))
+    : Results.StatusCode(StatusCodes.Status403Forbidden));
+app.MapGet("/api/Machines/MyMachinesPersonal", (HttpContext context) =>
+    Machines(context, user => RolesOf(user).All(r => r is "PersonalUser" or "FreePersonalUser"))).RequireHost(service);
+app.MapGet("/api/machines/MyMachinesMSPRole", (HttpContext context) =>
+    Machines(context, user => HasAnyRole(user, techRoles.Append("mspadmin").ToArray()), "mspMachines")).RequireHost(service);
+app.MapGet("/api/Machines/GetAssignedUserMachinesShortData", (HttpContext context) => Machines(context, _ => true)).RequireHost(service);
+app.MapGet("/api/machines/GetCustomersMachinesWithAssigmentsCount", (HttpContext context) => ForUser(context, user => HasAnyRole(user, techRoles)
+    ? Results.Json(List(user, "customerMachines").Select(m => new
+    {
+        Id = (Guid)m["id"], Hostname = (string)m["hostname"], IP = (string)m["ip"], DNSDomainName = (string)m["domain"],
+        IsServer = (bool)m["isServer"], AssignedUserCount = (int)m["users"], AssignedGroupCount = (int)m["groups"], IsActive = (bool)m["isActive"]
+    }))
+    : Results.StatusCode(StatusCodes.Status403Forbidden))).RequireHost(service);
+
+app.MapGet("/api/MachinesApplications/GetAssignedPublishedApplications", (HttpContext context) => ForUser(context, user =>
+    Results.Json(List(user, "apps").Select(a => new { appName = (string)a["appName"], name = (string)a["name"], ResourceId = (Guid)a["resourceId"], Icon = (string)a["icon"] })))).RequireHost(service);
+app.MapGet("/api/MachinesApplications/GetCustomerPublishedApplications", (HttpContext context) => ForUser(context, user =>
+    Results.Json(List(user, "customerApps").Select(a => new
+    {
+        name = (string)a["name"], resourceName = (string)a["resourceName"], ResourceId = (Guid)a["resourceId"], Icon = (string)a["icon"],
+        IsActive = (bool)a["isActive"], domain = (string)a["domain"], NumberOfGroups = (int)a["groups"], NumberOfUsers = (int)a["users"]
+    })))).RequireHost(service);
+
+app.MapGet("/api/encryption/encrypt", (HttpContext context, string text) =>
+    ForUser(context, _ => Results.Json(ServiceEncrypt(text)))).RequireHost(service);
+app.MapPost("/api/encryption/encrypt", (HttpContext context, [FromBody] string text) =>
+    ForUser(context, _ => Results.Json(ServiceEncrypt(text)))).RequireHost(service);
+
+// Checks the encrypted password of the signed-in user, makes the connection that the website
+// host serves, and refuses a second request of the same user within five seconds.
+app.MapGet("/api/connectors/getconnectoruri", (HttpContext context, Guid machineId, string userLogin, string passwordHash, string appName) => ForUser(context, user =>
+{
+    var email = (string)user["email"];
+    var now = DateTime.UtcNow;
+    if (lastConnectorUri.TryGetValue(email, out var last) && now - last < TimeSpan.FromSeconds(5))
+        return Results.StatusCode(StatusCodes.Status406NotAcceptable);
+    lastConnectorUri[email] = now;
+
+    if (!string.Equals(userLogin, email, StringComparison.OrdinalIgnoreCase) || ServiceDecrypt(passwordHash) != (string)user["password"])
+        return Results.StatusCode(StatusCodes.Status403Forbidden);
+
+    var connection = MakeConnection(new JsonObject
+    {
+        ["machineId"] = machineId, ["userId"] = (Guid)user["id"], ["login"] = email, ["password"] = (string)user["password"], ["appName"] = appName
+    });
+    return Results.Json(new { connectorUri = ConnectorUri(connection) });
+})).RequireHost(service);
+
+string ServiceEncrypt(string text)
+{
+    using var aes = Aes.Create();
+    aes.Key = encryptionKey;
+    return Convert.ToBase64String(aes.EncryptEcb(Encoding.UTF8.GetBytes(text ?? ""), PaddingMode.PKCS7));
+}
+
+string ServiceDecrypt(string cipherText)
+{
+    try
+    {
+        using var aes = Aes.Create();
+        aes.Key = encryptionKey;
+        return Encoding.UTF8.GetString(aes.DecryptEcb(Convert.FromBase64String(cipherText), PaddingMode.PKCS7));
+    }
+    catch (Exception e) when (e is FormatException or CryptographicException)
+    {
+        return null;
+    }
+}
+
 // The website host.
-app.MapGet("/api/Connectors/GetConnectionCredentials", (string connectionId) =>
+IResult ConnectionCredentials(string connectionId)
 {
     if (!connections.TryGetValue(connectionId, out var connection))
         return Results.NotFound();
@@ -95,7 +240,10 @@ app.MapGet("/api/Connectors/GetConnectionCredentials", (string connectionId) =>
     else
         credentials["FenleLioRelayPublicAddress"] = $"localhost:{relayPort}";
     return Results.Json(new { credentials = Encrypt(credentials.ToJsonString(), connection.DecryptionKey) });
-}).RequireHost(webSite);
+}
+app.MapGet("/api/Connectors/GetConnectionCredentials", ConnectionCredentials).RequireHost(webSite);
+app.MapGet("/api/connectors/getconnectioncredentials", (HttpContext context, string connectionId) =>
+    ForUser(context, _ => ConnectionCredentials(connectionId))).RequireHost(service);
 
 app.MapGet("/api/Connectors/GetUserRdpConfiguration", (Guid userId) =>
 {

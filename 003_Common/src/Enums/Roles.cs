@@ -21,6 +21,9 @@ namespace Common.Enums
         CustomerUser = 256,
         PersonalUser = 512,
         FreePersonalUser = 1024,
+        MspTechLimited = 2048,
+        MspTechRestricted = 4096,
+        PersonalMachine = 8192,
 
         /// <summary>
         /// Groups below are unions of the single-role bits.

@@ -56,7 +56,7 @@ namespace Application.Services
             return false;
         }
 
-        private static Uri _baseUri = new Uri("https://app.connector.example/");
+        private static Uri _baseUri = new Uri(Common.AppConstants.BaseUrl);
 
         private void ClearCookies()
         {

@@ -6,13 +6,13 @@ namespace FenleLio.WindowsConnector.Application.Helpers
     {
         public static bool IsMspAdmin(Roles roles)
         {
-            return roles.HasFlag(Roles.Msp);
+            return roles.HasFlag(Roles.mspadmin);
         }
 
         /// <summary>
         /// A combined mask of the three tech roles.
         /// </summary>
-        public static Roles TechRoles = Roles.MspTech | Roles.MspTechLimited | Roles.MspTechRestricted;
+        public static Roles TechRoles = Roles.MSPTechnician | Roles.MspTechLimited | Roles.MspTechRestricted;
 
         public static bool CanViewCustomerMachines(Roles userRole)
         {
@@ -25,7 +25,7 @@ namespace FenleLio.WindowsConnector.Application.Helpers
         {
             // A subset test against the personal mask, so a role with any bit outside that mask is
             // not counted as personal.
-            return Roles.UserRolesPersonal.HasFlag(role);
+            return Roles.PersonalRoles.HasFlag(role);
         }
 
         public static bool IsTechRole(this Roles role)

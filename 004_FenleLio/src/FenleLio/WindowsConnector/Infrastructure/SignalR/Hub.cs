@@ -12,7 +12,7 @@ namespace FenleLio.WindowsConnector.Infrastructure.SignalR
         /// </summary>
         private Hub() 
         {
-            _hubConnection = new HubConnection("https://app.hub.example/");
+            _hubConnection = new HubConnection(Common.AppConstants.BaseUrl);
         }
         private const string SignalRHubName = "synchronizationHub";
         private readonly HubConnection _hubConnection;

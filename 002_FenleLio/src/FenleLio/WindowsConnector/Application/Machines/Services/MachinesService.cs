@@ -42,7 +42,7 @@ namespace FenleLio.WindowsConnector.Application.Machines.Services
                     // This runs before mapping, so machines over the limit are shown as inactive.
                     EnsureActiveLimitNotExceeded(machinesData);
                 }
-                else if (Common.Enums.Roles.UserRolesAll.HasFlag(role))
+                else if (Common.Enums.Roles.AllRoles.HasFlag(role))
                     machinesData = await _machinesApiService.LoadUserRoleMachines();
                 else
                     machinesData = await _machinesApiService.LoadMspMachines();

@@ -17,8 +17,6 @@ using System.Web;
 using FenleLio.WindowsConnector.Application.Context;
 using FenleLio.WindowsConnector.Application.DAO;
 using FenleLio.WindowsConnector.Application.Helpers;
-using FenleLio.WindowsConnector.Domain.MachineState;
-using FenleLio.WindowsConnector.Domain.Models;
 
 namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
 {
