@@ -1,6 +1,7 @@
 // Stand-in for the remote-desktop web service that the connector talks to, for tests on this
 // machine: the service root over HTTP (sign-in, account, machines, apps, encryption, connectors,
-// pane rules; a session cookie from auth/authenticateuser), the website host over HTTPS (connection credentials, RDP configuration, pulses and
+// pane rules; a session cookie from auth/authenticateuser; the ASP.NET SignalR 2 hub over long
+// polling, which pushes sign-in codes), the website host over HTTPS (connection credentials, RDP configuration, pulses and
 // connector activity), the service's TLS relay, the Azure Relay hybrid-connection endpoint over
 // WSS and an RDP host behind both relays that answers what it receives.
 // Users come from data.json beside it; connections are made by the test run through /test routes.
@@ -16,6 +17,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.WebUtilities;
 
 var builder = WebApplication.CreateBuilder(args);
 int Port(string name) => int.Parse(builder.Configuration[name] ?? throw new ArgumentException($"--{name}=PORT is missing"));
@@ -33,6 +35,8 @@ var failedSignIns = new ConcurrentDictionary<string, int>();
 var eulaAccepted = new ConcurrentDictionary<string, bool>();
 var lastConnectorUri = new ConcurrentDictionary<string, DateTime>();
 var encryptionKey = RandomNumberGenerator.GetBytes(32);
+var hubConnections = new ConcurrentDictionary<string, HubClient>();
+var pushedCodes = new ConcurrentDictionary<Guid, string>();
 var records = new ConcurrentQueue<JsonObject>();
 
 builder.Logging.ClearProviders();
@@ -94,7 +98,7 @@ string[] techRoles = { "MSPTechnician", "MspTechLimited", "MspTechRestricted" };
 
 app.MapPost("/auth/performsigninvalidation", ([FromForm] string domainusername) =>
     FindUser(domainusername) is { } user
-        ? Results.Json(new { UserId = (Guid)user["id"], ArePushNotificationsEnabled = true, IsMfaPinSetup = user["mfaCode"] != null, IsFreeDomain = false, Roles = RolesOf(user) })
+        ? Results.Json(new { UserId = (Guid)user["id"], ArePushNotificationsEnabled = (bool?)user["pushNotifications"] ?? true, IsMfaPinSetup = user["mfaCode"] != null, IsFreeDomain = false, Roles = RolesOf(user) })
         : Results.BadRequest()).DisableAntiforgery().RequireHost(service);
 app.MapGet("/api/auth/mfa/IsMfaSetuped", (string email) =>
     FindUser(email) is { } user ? Results.Json(user["mfaCode"] != null) : Results.BadRequest()).RequireHost(service);
@@ -113,7 +117,7 @@ app.MapPost("/auth/authenticateuser", (HttpContext context, [FromForm] string us
         return Results.Json(new { CanLogin = true, WrongInputsCountExceeded = true, Errors = "" });
     if ((bool?)user["canLogin"] == false)
         return Results.Json(new { CanLogin = false, WrongInputsCountExceeded = false, Errors = "" });
-    if ((string)user["password"] != password || (string)user["mfaCode"] != mfapin)
+    if ((string)user["password"] != password || (string)user["mfaCode"] != mfapin && pushedCodes.GetValueOrDefault((Guid)user["id"]) != mfapin)
     {
         failedSignIns.AddOrUpdate(key, 1, (_, count) => count + 1);
         return Results.Json(new { CanLogin = true, WrongInputsCountExceeded = false, Errors = "Invalid email, password or code" });
@@ -128,8 +132,68 @@ app.MapPost("/auth/authenticateuser", (HttpContext context, [FromForm] string us
 
 app.MapPost("/auth/logout", (HttpContext context) =>
     ForUser(context, _ => Results.Json(sessions.TryRemove(context.Request.Cookies["session"], out _)))).RequireHost(service);
+// Pushes onApproveSignIn with a fresh code to the hub connections that registered the user,
+// unless the user has push notifications off.
 app.MapPost("/auth/sendsigninnotification", ([FromForm] Guid userId) =>
-    data["users"].AsArray().Any(u => (Guid)u["id"] == userId) ? Results.Ok() : Results.BadRequest()).DisableAntiforgery().RequireHost(service);
+{
+    var user = data["users"].AsArray().FirstOrDefault(u => (Guid)u["id"] == userId);
+    if (user == null)
+        return Results.BadRequest();
+    if ((bool?)user["pushNotifications"] == false)
+        return Results.Ok();
+
+    var code = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
+    pushedCodes[userId] = code;
+    foreach (var client in hubConnections.Values.Where(c => c.UserId == userId.ToString()))
+        client.Push(new JsonObject { ["H"] = "synchronizationHub", ["M"] = "onApproveSignIn", ["A"] = new JsonArray(code) });
+    return Results.Ok();
+}).DisableAntiforgery().RequireHost(service);
+
+// The SignalR 2 hub, long polling only: negotiate, connect, start, poll, send and abort. Its
+// field names keep their case.
+var asNamed = new JsonSerializerOptions();
+app.MapGet("/signalr/negotiate", (string clientProtocol) =>
+{
+    var id = Guid.NewGuid().ToString();
+    hubConnections[id] = new HubClient();
+    return Results.Json(new
+    {
+        Url = "/signalr", ConnectionToken = id, ConnectionId = id, KeepAliveTimeout = (double?)null, DisconnectTimeout = 30.0,
+        ConnectionTimeout = 110.0, TryWebSockets = false, ProtocolVersion = clientProtocol, TransportConnectTimeout = 5.0, LongPollDelay = 0.0
+    });
+}).RequireHost(service);
+app.MapGet("/signalr/start", (string connectionToken) =>
+    hubConnections.ContainsKey(connectionToken) ? Results.Json(new { Response = "started" }, asNamed) : Results.NotFound()).RequireHost(service);
+app.MapPost("/signalr/{action}", async (string action, string transport, string connectionToken, HttpRequest request) =>
+{
+    if (transport != "longPolling" || !hubConnections.TryGetValue(connectionToken, out var client))
+        return Results.BadRequest();
+
+    switch (action)
+    {
+        case "connect":
+            return Results.Json(new { C = client.Cursor, S = 1, M = Array.Empty<object>() }, asNamed);
+        case "poll":
+        case "reconnect":
+            var messages = await client.Poll(TimeSpan.FromSeconds(5));
+            return Results.Json(new { C = client.Cursor, M = messages }, asNamed);
+        case "send":
+            // The client's form body may come without a Content-Type.
+            var invocation = JsonNode.Parse(QueryHelpers.ParseQuery(await new StreamReader(request.Body).ReadToEndAsync())["data"]);
+            if (string.Equals((string)invocation["M"], "registerClient", StringComparison.OrdinalIgnoreCase))
+            {
+                client.UserId = (string)invocation["A"][0];
+                Record("registerClient", new JsonObject { ["userId"] = client.UserId });
+            }
+            return Results.Json(new { I = invocation["I"]?.ToString() }, asNamed);
+        case "abort":
+            hubConnections.TryRemove(connectionToken, out _);
+            client.Push(null);
+            return Results.Ok();
+        default:
+            return Results.NotFound();
+    }
+}).DisableAntiforgery().RequireHost(service);
 
 app.MapGet("/api/Account/GetInitialUserData", (HttpContext context) => ForUser(context, user => Results.Json(new
 {
@@ -379,6 +443,33 @@ static string Encrypt(string text, string key)
     aes.Key = derived[..32];
     aes.IV = derived[32..];
     return Convert.ToBase64String(aes.EncryptCbc(Encoding.Unicode.GetBytes(text), aes.IV));
+}
+
+class HubClient
+{
+    private readonly ConcurrentQueue<JsonObject> _messages = new();
+    private readonly SemaphoreSlim _arrived = new(0);
+    private int _cursor;
+    public string UserId { get; set; }
+    public string Cursor => _cursor.ToString();
+
+    // A null message only wakes the poll that waits.
+    public void Push(JsonObject message)
+    {
+        if (message != null)
+            _messages.Enqueue(message);
+        _arrived.Release();
+    }
+
+    public async Task<JsonObject[]> Poll(TimeSpan timeout)
+    {
+        await _arrived.WaitAsync(timeout);
+        var messages = new List<JsonObject>();
+        while (_messages.TryDequeue(out var message))
+            messages.Add(message);
+        Interlocked.Add(ref _cursor, messages.Count);
+        return messages.ToArray();
+    }
 }
 
 record Connection(string Id, string DecryptionKey, Guid MachineId, Guid UserId, Guid HybridConnectionId, string Login, string Password, string AppName,
