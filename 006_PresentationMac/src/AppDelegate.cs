@@ -2,7 +2,6 @@ using Application.Services;
 using AppKit;
 using Foundation;
 using Common;
-using MacAutoUpdater;
 using Sparkle;
 using EVDEFEN.Connector.Application;
 using EVDEFEN.Connector.ApplicationMac;

@@ -202,7 +202,7 @@ namespace PresentationMac
                             MfaReceiver.Status status = tsk.Result;
                             switch (status)
                             {
-                                case MfaReceiver.Status.Ok:
+                                case MfaReceiver.Status.Completed:
                                     // A code that arrives by itself logs in at once, with no press
                                     // of the button.
                                     PerformLogin();
@@ -210,7 +210,7 @@ namespace PresentationMac
                                 case MfaReceiver.Status.Canceled:
                                     //Nothing to do
                                     break;
-                                case MfaReceiver.Status.NotAccessiable:
+                                case MfaReceiver.Status.Timeout:
                                     Services.Navigation.ShowAlert("Error", "Cannot receive authentication code.");
                                     break;
                             }

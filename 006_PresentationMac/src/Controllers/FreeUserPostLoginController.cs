@@ -2,7 +2,6 @@ using System;
 using AppKit;
 using Foundation;
 using FenleLio.WindowsConnector.Application.Context;
-using FenleLio.WindowsConnector.Application.Services.Machines;
 using WebKit;
 
 namespace PresentationMac.Controllers
