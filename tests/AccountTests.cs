@@ -188,7 +188,7 @@ namespace Connector.Tests
                 (await _standIns.Service.PostAsync("test/expire-sessions", null)).EnsureSuccessStatusCode();
                 await Assert.ThrowsAsync<Exception>(() => _standIns.Container.Resolve<IMachinesService>().LoadMyDesktops(Roles.CustomerUser));
                 Assert.Equal(1, expired);
-                Assert.Equal(0, ((HttpClientHandler)sessionManager).CookieContainer.GetCookies(new Uri(AppConstants.BaseUrl)).Count);
+                Assert.Empty(((HttpClientHandler)sessionManager).CookieContainer.GetCookies(new Uri(AppConstants.BaseUrl)));
             }
             finally
             {
