@@ -175,20 +175,16 @@ namespace Connector.Tests
             await Assert.ThrowsAsync<RapidClicksNotAcceptableException>(() => machinesApi.GetConnectorUri(Guid.NewGuid(), "tech@example.com", password));
         }
 
-        [Fact]
-        public async Task AnExpiredSessionRaisesSessionExpiredAndClearsTheCookies()
+        private async Task<int> SessionExpiriesDuring(Func<Task> action)
         {
-            await _standIns.SignIn("user@example.com", "User-pass1", "111111");
             var sessionManager = _standIns.Container.Resolve<ISessionManager>();
             var expired = 0;
             EventHandler onExpired = (sender, args) => expired++;
             sessionManager.SessionExpired += onExpired;
             try
             {
-                (await _standIns.Service.PostAsync("test/expire-sessions", null)).EnsureSuccessStatusCode();
-                await Assert.ThrowsAsync<Exception>(() => _standIns.Container.Resolve<IMachinesService>().LoadMyDesktops(Roles.CustomerUser));
-                Assert.Equal(1, expired);
-                Assert.Empty(((HttpClientHandler)sessionManager).CookieContainer.GetCookies(new Uri(AppConstants.BaseUrl)));
+                await action();
+                return expired;
             }
             finally
             {
@@ -197,25 +193,36 @@ namespace Connector.Tests
         }
 
         [Fact]
+        public async Task AnExpiredSessionRaisesSessionExpiredAndClearsTheCookies()
+        {
+            await _standIns.SignIn("user@example.com", "User-pass1", "111111");
+
+            var expired = await SessionExpiriesDuring(async () =>
+            {
+                (await _standIns.Service.PostAsync("test/expire-sessions", null)).EnsureSuccessStatusCode();
+                await Assert.ThrowsAsync<Exception>(() => _standIns.Container.Resolve<IMachinesService>().LoadMyDesktops(Roles.CustomerUser));
+            });
+
+            Assert.Equal(1, expired);
+            var handler = (HttpClientHandler)_standIns.Container.Resolve<ISessionManager>();
+            Assert.Empty(handler.CookieContainer.GetCookies(new Uri(AppConstants.BaseUrl)));
+        }
+
+        [Fact]
         public async Task LogoutFlushesTheContextAndEndsTheSession()
         {
             await _standIns.SignIn("user@example.com", "User-pass1", "111111");
-            var sessionManager = _standIns.Container.Resolve<ISessionManager>();
-            var expired = 0;
-            EventHandler onExpired = (sender, args) => expired++;
-            sessionManager.SessionExpired += onExpired;
-            try
+
+            var expired = await SessionExpiriesDuring(() =>
             {
                 _users.LogoutUser();
-                Assert.Equal("", ApplicationContext.Instance.UserName);
-                Assert.Null(ApplicationContext.Instance.UserInfo);
-                Assert.True(expired >= 1);
-                Assert.False(await _users.AcceptLicenseAgreementAsync());
-            }
-            finally
-            {
-                sessionManager.SessionExpired -= onExpired;
-            }
+                return Task.CompletedTask;
+            });
+
+            Assert.Equal("", ApplicationContext.Instance.UserName);
+            Assert.Null(ApplicationContext.Instance.UserInfo);
+            Assert.True(expired >= 1);
+            Assert.False(await _users.AcceptLicenseAgreementAsync());
         }
 
         [Fact]

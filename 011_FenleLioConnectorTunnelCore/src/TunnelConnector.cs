@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using FenleLio.Connector.AzureRelay.Tunnel.Tunnel;
 using FenleLio.Connector.Common;
 using FenleLio.Connector.Common.Const;
-using FenleLio.Connector.Common.Dto;
 using FenleLio.Connector.Common.Enums;
 using FenleLio.Connector.Common.Exceptions;
 using FenleLio.Connector.Common.Interfaces;
