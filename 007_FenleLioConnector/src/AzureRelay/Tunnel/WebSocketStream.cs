@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.WebSockets;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace FenleLio.Connector.AzureRelay.Tunnel
 {
@@ -31,13 +32,39 @@ namespace FenleLio.Connector.AzureRelay.Tunnel
 
         public override int Read(byte[] buffer, int offset, int count)
         {
+            return ReadAsync(buffer, offset, count, CancellationToken.None).GetAwaiter().GetResult();
+        }
+
+        public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        {
             if (_webSocket.State != WebSocketState.Open)
                 return 0;
 
-            var result = _webSocket.ReceiveAsync(new ArraySegment<byte>(buffer, offset, count), CancellationToken.None)
-                .GetAwaiter().GetResult();
+            var result = await _webSocket.ReceiveAsync(new ArraySegment<byte>(buffer, offset, count), cancellationToken);
             return result.MessageType == WebSocketMessageType.Close ? 0 : result.Count;
         }
+
+        /// <summary>
+        /// Waits for the message without holding a thread, unlike Stream's own BeginRead, which runs
+        /// Read on a thread-pool thread for as long as the session is open.
+        /// </summary>
+        public override IAsyncResult BeginRead(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
+        {
+            var completion = new TaskCompletionSource<int>(state);
+            ReadAsync(buffer, offset, count, CancellationToken.None).ContinueWith(read =>
+            {
+                if (read.IsFaulted)
+                    completion.SetException(read.Exception.InnerExceptions);
+                else if (read.IsCanceled)
+                    completion.SetCanceled();
+                else
+                    completion.SetResult(read.Result);
+                callback?.Invoke(completion.Task);
+            });
+            return completion.Task;
+        }
+
+        public override int EndRead(IAsyncResult asyncResult) => ((Task<int>)asyncResult).GetAwaiter().GetResult();
 
         public override void Write(byte[] buffer, int offset, int count)
         {
