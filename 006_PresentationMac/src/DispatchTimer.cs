@@ -1,6 +1,6 @@
 using System;
 using CoreFoundation;
-using CoreFoundation.DispatchSource;
+using static CoreFoundation.DispatchSource;
 using NLog;
 using EVDEFEN.Connector.Application;
 

@@ -319,8 +319,8 @@ namespace PresentationMac
         {
             return (x) =>
                 string.IsNullOrEmpty(searchTerm)
-                || x.MachineName.Contains(searchTerm, StringComparison.CurrentCultureIgnoreCase)
-                || x.DomainName?.Contains(searchTerm, StringComparison.CurrentCultureIgnoreCase) == true;
+                || x.MachineName.IndexOf(searchTerm, StringComparison.CurrentCultureIgnoreCase) >= 0
+                || x.DomainName?.IndexOf(searchTerm, StringComparison.CurrentCultureIgnoreCase) >= 0;
         }
         #endregion Search distributions
         #region Customer Machines Distribution
