@@ -169,7 +169,7 @@ namespace FenleLio.Connector.TgRelay.Tunnel
             }
             _remoteClient = client.Client;
 
-            var remoteStream = new SslStream(new NetworkStream(client.Client), false, ValidateServerCertificate, null);
+            var remoteStream = new RelaySslStream(new NetworkStream(client.Client), false, ValidateServerCertificate, null);
             remoteStream.AuthenticateAsClient(_settings.CertAuthority);
 
             var state = new RdpSocketState(remoteStream, sourceStream);

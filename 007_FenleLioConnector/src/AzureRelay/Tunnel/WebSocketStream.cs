@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
+using FenleLio.Connector.Common.Relay;
 
 namespace FenleLio.Connector.AzureRelay.Tunnel
 {
@@ -44,27 +45,10 @@ namespace FenleLio.Connector.AzureRelay.Tunnel
             return result.MessageType == WebSocketMessageType.Close ? 0 : result.Count;
         }
 
-        /// <summary>
-        /// Waits for the message without holding a thread, unlike Stream's own BeginRead, which runs
-        /// Read on a thread-pool thread for as long as the session is open.
-        /// </summary>
-        public override IAsyncResult BeginRead(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
-        {
-            var completion = new TaskCompletionSource<int>(state);
-            ReadAsync(buffer, offset, count, CancellationToken.None).ContinueWith(read =>
-            {
-                if (read.IsFaulted)
-                    completion.SetException(read.Exception.InnerExceptions);
-                else if (read.IsCanceled)
-                    completion.SetCanceled();
-                else
-                    completion.SetResult(read.Result);
-                callback?.Invoke(completion.Task);
-            });
-            return completion.Task;
-        }
+        public override IAsyncResult BeginRead(byte[] buffer, int offset, int count, AsyncCallback callback, object state) =>
+            AsyncRead.Begin(ReadAsync(buffer, offset, count, CancellationToken.None), callback, state);
 
-        public override int EndRead(IAsyncResult asyncResult) => ((Task<int>)asyncResult).GetAwaiter().GetResult();
+        public override int EndRead(IAsyncResult asyncResult) => AsyncRead.End(asyncResult);
 
         public override void Write(byte[] buffer, int offset, int count)
         {
