@@ -134,6 +134,9 @@ namespace Connector.Tests
             var app = (await _standIns.Container.Resolve<IPublishedAppsService>().LoadAssignedApplications()).Single();
             Assert.Equal(("Paint", "Office pool"), (app.Name, app.PooledGroupName));
             Assert.Equal(Convert.FromBase64String("iVBORw0KGgo="), app.Icon);
+
+            await _standIns.SignIn("personal@example.com", "Personal-pass1", "222222");
+            Assert.Null((await _standIns.Container.Resolve<IPublishedAppsService>().LoadAssignedApplications()).Single().Icon);
         }
 
         [Fact]
@@ -206,6 +209,11 @@ namespace Connector.Tests
             Assert.Equal(1, expired);
             var handler = (HttpClientHandler)_standIns.Container.Resolve<ISessionManager>();
             Assert.Empty(handler.CookieContainer.GetCookies(new Uri(AppConstants.BaseUrl)));
+
+            // The sign-in page, answered with 200 once the session has ended, counts as expiry too.
+            var signInPage = await SessionExpiriesDuring(async () => Assert.Equal(HttpStatusCode.Unauthorized,
+                (await _standIns.Container.Resolve<HttpClientProvider>().Client.GetAsync("appLogin")).StatusCode));
+            Assert.Equal(1, signInPage);
         }
 
         [Fact]

@@ -89,6 +89,13 @@ namespace Connector.Tests
         }
 
         [Fact]
+        public void EmailValidationTakesTopLevelDomainsOfAnyLength()
+        {
+            Assert.True(FenleLio.WindowsConnector.Application.Helpers.ValidationHelper.IsEmailValid("first.last@mail.example.info"));
+            Assert.False(FenleLio.WindowsConnector.Application.Helpers.ValidationHelper.IsEmailValid("first.last@example"));
+        }
+
+        [Fact]
         public void HttpClientProviderNeedsAPlatformAndSendsItAsUserAgent()
         {
             var provider = new HttpClientProvider(new HttpClientHandler());

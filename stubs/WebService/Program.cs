@@ -240,9 +240,10 @@ app.MapGet("/api/encryption/encrypt", (HttpContext context, string text) =>
 app.MapPost("/api/encryption/encrypt", (HttpContext context, [FromBody] string text) =>
     ForUser(context, _ => Results.Json(ServiceEncrypt(text)))).RequireHost(service);
 
-// Checks the encrypted password of the signed-in user, makes the connection that the website
-// host serves, and refuses a second request of the same user within five seconds.
-app.MapGet("/api/connectors/getconnectoruri", (HttpContext context, Guid machineId, string userLogin, string passwordHash, string appName) => ForUser(context, user =>
+// Checks the encrypted password of the signed-in user, sent in the form body, makes the connection
+// that the website host serves, and refuses a second request of the same user within five seconds.
+app.MapPost("/api/connectors/getconnectoruri", (HttpContext context, [FromForm] Guid machineId, [FromForm] string userLogin, [FromForm] string passwordHash,
+    [FromForm] string appName) => ForUser(context, user =>
 {
     var email = (string)user["email"];
     var now = DateTime.UtcNow;
@@ -258,7 +259,10 @@ app.MapGet("/api/connectors/getconnectoruri", (HttpContext context, Guid machine
         ["machineId"] = machineId, ["userId"] = (Guid)user["id"], ["login"] = email, ["password"] = (string)user["password"], ["appName"] = appName
     });
     return Results.Json(new { connectorUri = ConnectorUri(connection) });
-})).RequireHost(service);
+})).DisableAntiforgery().RequireHost(service);
+
+// The sign-in page, which the service answers with once a session has ended.
+app.MapGet("/appLogin", () => Results.Content("<html><body>Sign in</body></html>", "text/html")).RequireHost(service);
 
 string ServiceEncrypt(string text)
 {

@@ -17,8 +17,9 @@ namespace Application.Converters
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            // A JSON null makes reader.Value null and throws. Invalid Base64 throws a
-            // FormatException.
+            // A JSON null gives no bytes. Invalid Base64 throws a FormatException.
+            if (reader.TokenType == JsonToken.Null)
+                return null;
             return Convert.FromBase64String(reader.Value.ToString());
         }
 

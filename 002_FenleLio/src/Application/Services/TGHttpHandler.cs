@@ -47,9 +47,8 @@ namespace Application.Services
 
         private bool CheckForInvalidContent(HttpResponseMessage response)
         {
-            // Only response headers are searched here. Content-Type normally sits in the content
-            // headers, so this usually finds nothing and returns false.
-            if(response.Headers.TryGetValues(HttpResponseHeader.ContentType.ToString(), out var headerValue))
+            // Content-Type sits in the content headers; a response without it passes.
+            if(response.Content.Headers.TryGetValues("Content-Type", out var headerValue))
             {
                 return !headerValue.Any(str => str.StartsWith(string.Intern("application/json")));
             }

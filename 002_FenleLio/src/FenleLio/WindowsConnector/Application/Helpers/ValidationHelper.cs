@@ -9,7 +9,7 @@ namespace FenleLio.WindowsConnector.Application.Helpers
             if (string.IsNullOrWhiteSpace(email))
                 return false;
 
-            return Regex.Match(email, @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$").Success;
+            return Regex.Match(email, @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$").Success;
         }
     }
 }

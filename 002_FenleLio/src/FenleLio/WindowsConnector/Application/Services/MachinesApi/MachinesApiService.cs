@@ -89,17 +89,18 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
         }
 
         /// <summary>
-        /// Every value is URL-encoded. appName is added only when an application is given. A null
-        /// name means a full desktop rather than one app.
+        /// The values are sent as a form in the POST body, so the password hash stays out of the URL.
+        /// appName is added only when an application is given. A null name means a full desktop
+        /// rather than one app.
         /// </summary>
         public async Task<Uri> GetConnectorUri(Guid machineId, string userLogin, string passwordHash, string applicationName = null)
         {
-            string param = $"?machineId={machineId}&userLogin={HttpUtility.UrlEncode(userLogin)}&passwordHash={HttpUtility.UrlEncode(passwordHash)}";
+            var param = new Dictionary<string, string> { { "machineId", machineId.ToString() }, { "userLogin", userLogin }, { "passwordHash", passwordHash } };
             if(applicationName != null)
             {
-                param += $"&appName={HttpUtility.UrlEncode(applicationName)}";
+                param["appName"] = applicationName;
             }
-            var request = new HttpRequestMessage(HttpMethod.Get, "api/connectors/getconnectoruri" + param);
+            var request = new HttpRequestMessage(HttpMethod.Post, "api/connectors/getconnectoruri") { Content = new FormUrlEncodedContent(param) };
             var response = await _httpClientProvider.Client.SendAsync(request).ConfigureAwait(false);
             // 406 is checked before EnsureSuccessStatusCode so that repeated rapid requests raise
             // their own exception type. Any other failure throws HttpRequestException.
@@ -172,9 +173,10 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
             if (response.IsSuccessStatusCode)
             {
                 // The body is read as a stream to avoid buffering large icon payloads as one
-                // string. The readers are not disposed here.
+                // string. Disposing the reader closes the stream, which frees the connection.
                 var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-                  return (List<PublishedAppDto>)serializer.Deserialize(new JsonTextReader(new StreamReader(responseStream)), typeof(List<PublishedAppDto>));
+                using (var reader = new JsonTextReader(new StreamReader(responseStream)))
+                  return (List<PublishedAppDto>)serializer.Deserialize(reader, typeof(List<PublishedAppDto>));
             }
             throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
         }
@@ -186,7 +188,8 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
             if (response.IsSuccessStatusCode)
             {
                 var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-                return (List<global::Application.Apps.Models.CustomerPublishedAppDto>)serializer.Deserialize(new JsonTextReader(new StreamReader(responseStream)), typeof(List<global::Application.Apps.Models.CustomerPublishedAppDto>));
+                using (var reader = new JsonTextReader(new StreamReader(responseStream)))
+                    return (List<global::Application.Apps.Models.CustomerPublishedAppDto>)serializer.Deserialize(reader, typeof(List<global::Application.Apps.Models.CustomerPublishedAppDto>));
             }
             throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
         }
