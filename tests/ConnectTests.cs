@@ -38,7 +38,8 @@ namespace Connector.Tests
 
             await _standIns.Container.Resolve<IRdpConnectorAdapter>().EstablishConnectionAsync(RdpConnectionParameters.FromUri(connectorUri));
 
-            var (rdpFile, reply) = _standIns.WaitForRdpClient();
+            // The RDP client has run by the time the connection task ends.
+            var (rdpFile, reply) = _standIns.WaitForRdpClient(0);
             Assert.Equal("rdp-client-hello", reply);
             Assert.Matches(@"full address:s:127\.0\.0\.1:\d+\r\n", rdpFile);
             Assert.Contains("username:s:desk\\user\r\n", rdpFile);

@@ -18,9 +18,8 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
                 try
                 {
                     IPAddress[] addrs = Dns.GetHostAddresses(HostIp);
-                    Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    s.Connect(addrs[0], freePort);
-                    s.Close();
+                    using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                        s.Connect(addrs[0], freePort);
                 }
                 catch
                 {

@@ -95,7 +95,7 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
                     }
                 },
                 parameters
-            );
+            ).Unwrap();
         }
 
         private string ConstructExceptionMessage(Exception ex)

@@ -28,8 +28,9 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
 
         private string SignRdpFileContent(string rdpContent)
         {
-            System.Net.WebClient wc = new System.Net.WebClient();
-            string response = wc.DownloadString("https://rdp-signing.example/api/SignRdpContent?rdpFileContent=" + rdpContent + "&key=" + RdpSigningSecretKey);
+            string response;
+            using (System.Net.WebClient wc = new System.Net.WebClient())
+                response = wc.DownloadString("https://rdp-signing.example/api/SignRdpContent?rdpFileContent=" + Uri.EscapeDataString(rdpContent) + "&key=" + RdpSigningSecretKey);
 
             response = response.Replace("\\r", "\r").Replace("\\n", "\n").Replace("\r\r", "\r");
             if (response.StartsWith("\""))
