@@ -57,6 +57,7 @@ namespace Connector.Tests
         [Fact]
         public async Task SignInFillsTheContextAndRemembersTheUserOnlyWhenAsked()
         {
+            Settings.RememberLogin = true;
             await _standIns.SignIn("user@example.com", "User-pass1", "111111", rememberMe: true);
 
             Assert.Equal("user@example.com", ApplicationContext.Instance.UserName);
@@ -67,6 +68,8 @@ namespace Connector.Tests
 
             await _standIns.SignIn("user@example.com", "User-pass1", "111111");
             Assert.False(new CredentialsManagerMac(new EncryptionMac()).CredentialsExists());
+            // Storing and removing the credentials keeps the other settings.
+            Assert.True(Settings.RememberLogin);
         }
 
         [Fact]

@@ -124,6 +124,8 @@ namespace PresentationMac
                 // because the timer callback checks for null first.
                 _timer?.Dispose();
                 _timer = null;
+                if (_sessionManager != null)
+                    _sessionManager.SessionExpired -= OnSessionExpired;
             }
         }
 
@@ -502,16 +504,13 @@ namespace PresentationMac
                 };
                 alert.AddButton("Cancel");
                 alert.AddButton("Install Microsoft RDP Client");
-                // Choosing Install opens the App Store and still returns true, so the session
-                // attempt goes ahead even though no client is installed yet.
+                // Choosing Install opens the App Store; either way no session starts until a
+                // client is installed.
                 if (alert.RunModal() == (int)NSAlertButtonReturn.Second)
                 {
                     NSWorkspace.SharedWorkspace.OpenUrl(new NSUrl("macappstore://itunes.apple.com/us/app/microsoft-remote-desktop-10/id1295203466?mt=12"));
                 }
-                else
-                {
-                    return false;
-                }
+                return false;
             }
             return true;
         }

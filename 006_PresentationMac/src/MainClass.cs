@@ -13,9 +13,9 @@ namespace PresentationMac {
             }
             catch (Exception e) {
                 Exception logEx;
-                // The non-short-circuit | always runs TryInitLogger, even when logging is already
-                // set up; if logging cannot start, the original exception is rethrown.
-                if (!LogHelper.IsSetUp | !TGConnectorApp.TryInitLogger(out logEx)) {
+                // TryInitLogger runs only when logging is not set up yet; if logging cannot start,
+                // the original exception is rethrown.
+                if (!LogHelper.IsSetUp && !TGConnectorApp.TryInitLogger(out logEx)) {
                     Console.WriteLine(logEx);
                     throw e;
                 }

@@ -15,6 +15,7 @@ namespace PresentationMac.CustomControls
         public override void ViewDidMoveToWindow()
         {
             base.ViewDidMoveToWindow();
+            this.EditingEnded -= FocusableTextField_EditingEnded;
             this.EditingEnded += FocusableTextField_EditingEnded;
         }
 

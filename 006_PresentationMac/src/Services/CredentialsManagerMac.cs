@@ -53,7 +53,8 @@ namespace PresentationMac.Services
 
         public void RemoveCredentials()
         {
-            Settings.Clear();
+            Settings.UserName = string.Empty;
+            Settings.Password = string.Empty;
         }
     }
 }
