@@ -85,28 +85,66 @@ namespace Connector.Tests
                 new ConnectionRequest { ConnectionId = parameters.ConnectionId, DecryptionKey = "wrong key", TgWebSiteDomain = parameters.WebSiteHost }));
         }
 
+        private Task StartTunnel(TgRelayTunnel tunnel, int port, Guid hybridConnectionId, Guid userId, string fingerprint) =>
+            Task.Factory.StartNew(() => tunnel.Start(TunnelSettings
+                .Build(new IPEndPoint(IPAddress.Loopback, port), new IPEndPoint(IPAddress.Loopback, _standIns.RelayPort))
+                .WithRelaySettings(hybridConnectionId, userId)
+                .WithSslSettings(AppConfig.SslCertAuthority, fingerprint)), TaskCreationOptions.LongRunning);
+
+        private static TcpClient Connect(int port)
+        {
+            var client = new TcpClient();
+            StandIns.WaitFor(() => { client.Connect(IPAddress.Loopback, port); return true; });
+            return client;
+        }
+
         [Fact]
         public async Task TheRelayRefusesAnUnknownConnectionAndTheTunnelEndsClosed()
         {
             var hybridConnectionId = Guid.NewGuid();
             var port = new MonoCompatibleLocalPortSelector().GetAvailablePort(44000);
             var tunnel = new TgRelayTunnel();
-            _ = Task.Factory.StartNew(() => tunnel.Start(TunnelSettings
-                .Build(new IPEndPoint(IPAddress.Loopback, port), new IPEndPoint(IPAddress.Loopback, _standIns.RelayPort))
-                .WithRelaySettings(hybridConnectionId, Guid.NewGuid())
-                .WithSslSettings(AppConfig.SslCertAuthority, AppConfig.SslCertSha1Fingerprint)), TaskCreationOptions.LongRunning);
+            var start = StartTunnel(tunnel, port, hybridConnectionId, Guid.NewGuid(), AppConfig.SslCertSha1Fingerprint);
 
-            using var client = new TcpClient();
-            StandIns.WaitFor(() => { client.Connect(IPAddress.Loopback, port); return true; });
+            using var client = Connect(port);
             var stream = client.GetStream();
             stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
-            stream.ReadTimeout = 2000;
-            Assert.Throws<IOException>(() => stream.Read(new byte[3], 0, 3));
+            stream.ReadTimeout = 10000;
+            // The relay closes the refused connection, and the tunnel closes the local one.
+            Assert.Equal(0, stream.Read(new byte[3], 0, 3));
             Assert.Contains(_standIns.Records(), r => (string)r["kind"] == "relay" && ((string)r["body"]["line"]).Contains(hybridConnectionId.ToString()) && !(bool)r["body"]["accepted"]);
 
             Assert.Equal(RelayTunnelState.Active, tunnel.TunnelState);
             tunnel.Terminate();
             Assert.Equal(RelayTunnelState.Closed, tunnel.TunnelState);
+            Assert.True(start.Wait(10000));
+        }
+
+        [Fact]
+        public async Task TwoTunnelsKeepTheirOwnRelaySettings()
+        {
+            var connection = await _standIns.MakeConnectionWithIds(new { machineId = Guid.NewGuid(), userId = UserId, login = "user", password = "secret" });
+            var hybridConnectionId = Guid.Parse((string)connection["hybridConnectionId"]);
+            var selector = new MonoCompatibleLocalPortSelector();
+            var first = new TgRelayTunnel();
+            var firstPort = selector.GetAvailablePort(44100);
+            _ = StartTunnel(first, firstPort, hybridConnectionId, Guid.Parse(UserId), AppConfig.SslCertSha1Fingerprint);
+            Connect(firstPort).Dispose();
+            var second = new TgRelayTunnel();
+            var secondPort = selector.GetAvailablePort(firstPort);
+            _ = StartTunnel(second, secondPort, hybridConnectionId, Guid.Parse(UserId), "0000000000000000000000000000000000000000");
+            Connect(secondPort).Dispose();
+
+            using var client = Connect(firstPort);
+            var stream = client.GetStream();
+            stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
+            stream.ReadTimeout = 10000;
+            var reply = new byte[3];
+            for (int read = 0, count = 1; read < reply.Length && count > 0; read += count)
+                count = stream.Read(reply, read, reply.Length - read);
+            Assert.Equal(new byte[] { 1, 2, 3 }, reply);
+            first.Terminate();
+            second.Terminate();
         }
 
         [Fact]

@@ -24,11 +24,12 @@ namespace FenleLio.Connector.TgRelay.Tunnel
         /// </summary>
         private const int TIME_SPAN_OF_TOLERATED_INACTIVITY_WITHIN_TUNNEL_IN_SECONDS = 180;
         /// <summary>
-        /// Static, so every instance shares the settings of the most recent Start call; the static
-        /// certificate callback reads the fingerprint from here.
+        /// The settings of this tunnel's Start call; the certificate callback reads the fingerprint
+        /// from here.
         /// </summary>
-        private static TunnelSettings _settings;
+        private TunnelSettings _settings;
         private DateTime _lastRecordedActivity = DateTime.Now;
+        private volatile bool _terminated;
         private TcpListener _server;
 
         private Socket _localClient;
@@ -50,8 +51,8 @@ namespace FenleLio.Connector.TgRelay.Tunnel
         }
 
         /// <summary>
-        /// Blocks the caller: accepts local connections one after another until an error that is
-        /// neither a socket nor an authentication error ends the loop.
+        /// Blocks the caller: accepts local connections one after another until Terminate, or an
+        /// error that is neither a socket nor an authentication error, ends the loop.
         /// </summary>
         public void Start(TunnelSettings settings)
         {
@@ -64,11 +65,11 @@ namespace FenleLio.Connector.TgRelay.Tunnel
             _server = new TcpListener(_settings.LocalEndpoint);
             _server.Start();
 
-            TcpClient client = null;
-            SslStream remoteStream = null;
-
             while (true)
             {
+                // Fresh for each connection, so a failure closes only that connection.
+                TcpClient client = null;
+                SslStream remoteStream = null;
                 try
                 {
                     client = _server.AcceptTcpClient();
@@ -94,6 +95,8 @@ namespace FenleLio.Connector.TgRelay.Tunnel
                 catch (AuthenticationException e)
                 {
                     LogHelper.LogError(e);
+                    client.Close();
+                    _remoteClient.Close();
                 }
                 catch (SocketException e)
                 {
@@ -108,6 +111,12 @@ namespace FenleLio.Connector.TgRelay.Tunnel
                     }
                     catch
                     {
+                    }
+
+                    // Terminate stops the listener, which fails the accept; the loop ends there.
+                    if (_terminated)
+                    {
+                        break;
                     }
 
                     // Restarting the listener drops connections that are queued but not yet
@@ -158,6 +167,7 @@ namespace FenleLio.Connector.TgRelay.Tunnel
                     // before each check.
                     if (retryCounter++ >= 20)
                     {
+                        client.Close();
                         // throw exception resets the stack trace to this line.
                         throw exception;
                     }
@@ -202,6 +212,7 @@ namespace FenleLio.Connector.TgRelay.Tunnel
 
         public void Terminate()
         {
+            _terminated = true;
             _lastRecordedActivity = new DateTime();
 
             _server?.Stop();
@@ -217,8 +228,8 @@ namespace FenleLio.Connector.TgRelay.Tunnel
             try
             {
                 var bytesRead = state.SourceStream.EndRead(result);
-                // A zero-byte read means the peer closed; the loop stops without disposing the
-                // state.
+                // A zero-byte read means the peer closed; disposing the state closes both streams,
+                // which ends the other direction too.
                 if (bytesRead > 0)
                 {
                     state.DestinationStream.Write(state.Buffer, 0, bytesRead);
@@ -227,6 +238,10 @@ namespace FenleLio.Connector.TgRelay.Tunnel
                     // Recorded after the write and the next read are issued, so a failed write
                     // leaves the timestamp unchanged.
                     _lastRecordedActivity = DateTime.Now;
+                }
+                else
+                {
+                    state.Dispose();
                 }
             }
             catch (Exception e)
@@ -251,6 +266,10 @@ namespace FenleLio.Connector.TgRelay.Tunnel
 
                     _lastRecordedActivity = DateTime.Now;
                 }
+                else
+                {
+                    state.Dispose();
+                }
             }
             catch (Exception e)
             {
@@ -264,7 +283,7 @@ namespace FenleLio.Connector.TgRelay.Tunnel
 
         #region tls
 
-        private static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        private bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             // Only the SHA-1 hash is compared, ignoring case; chain and policy errors are
             // disregarded, so a matching certificate passes even if expired or self-signed.
