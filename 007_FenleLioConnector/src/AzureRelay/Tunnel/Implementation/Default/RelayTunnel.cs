@@ -105,9 +105,9 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
             // a 500 ms sleep, so at worst roughly 2.5 minutes pass before giving up.
             for(int i = 0; i <= retries; i++)
             {
+                var remoteClient = new ClientWebSocket();
                 try
                 {
-                    var remoteClient = new ClientWebSocket();
                     remoteClient.Options.KeepAliveInterval = HybridConnectionConstants.KeepAliveInterval;
                     remoteClient.Options.SetBuffer(65536, 65536);
 
@@ -120,6 +120,7 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
                 }
                 catch (Exception e)
                 {
+                    remoteClient.Dispose();
                     // Only the latest exception of each type is kept for the aggregate error.
                     exceptions[e.GetType()] = e;
                     lastException = e;

@@ -108,6 +108,7 @@ namespace FenleLio.Connector.Relay.Implementation.Implementations.Relay.Windows7
                 {
                     ws.Close();
                     TunnelState = RelayTunnelState.Closed;
+                    return;
                 }
 
                 // receive message and resend to rdp
