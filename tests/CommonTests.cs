@@ -55,7 +55,7 @@ namespace Connector.Tests
         }
 
         [Fact]
-        public void FlagsConverterAddsRoleValues()
+        public void FlagsConverterCombinesRoleValues()
         {
             Assert.Equal((Roles)264, JsonConvert.DeserializeObject<SummedRolesHolder>("{\"Roles\":[\"SpUser\",\"CustomerUser\"]}").Roles);
             Assert.Equal(Roles.none, JsonConvert.DeserializeObject<SummedRolesHolder>("{\"Roles\":[]}").Roles);

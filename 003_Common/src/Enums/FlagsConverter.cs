@@ -5,8 +5,8 @@ using Newtonsoft.Json.Linq;
 namespace Common.Enums
 {
     /// <summary>
-    /// Reads a JSON array of member names into one TEnum value by adding the numeric values of the
-    /// members.
+    /// Reads a JSON array of member names into one TEnum value by OR-ing the numeric values of the
+    /// members, so a repeated name or a group with one of its members sets each bit once.
     /// </summary>
     public class FlagsConverter<TEnum> : JsonConverter where TEnum : struct, IComparable, IConvertible, IFormattable
     {
@@ -27,11 +27,11 @@ namespace Common.Enums
 
             var result = 0;
             // Each name must parse as a TEnum member. For example, ["SpUser","CustomerUser"] gives
-            // 8 + 256 = 264.
+            // 8 | 256 = 264.
             foreach (var item in array.Values<string>())
             {
                 var numValue = Convert.ToInt32((TEnum)Enum.Parse(objectType, item));
-                result += numValue;
+                result |= numValue;
             }
 
             // An empty array gives 0, which is none.
