@@ -33,19 +33,6 @@ namespace Connector.Tests
             public IAzureRelayTunnel CreateTunnel() => new Windows7CompatibleRelayTunnel();
         }
 
-        private static byte[] SendAndReceive(int port, byte[] bytes)
-        {
-            using var client = new TcpClient();
-            client.Connect(IPAddress.Loopback, port);
-            var stream = client.GetStream();
-            stream.Write(bytes, 0, bytes.Length);
-            stream.ReadTimeout = 10000;
-            var reply = new byte[bytes.Length];
-            for (int read = 0, count = 1; read < reply.Length && count > 0; read += count)
-                count = stream.Read(reply, read, reply.Length - read);
-            return reply;
-        }
-
         [Fact]
         public async Task ConnectingThroughAHybridConnectionOpensTheRdpClientOnTheTunnel()
         {
@@ -70,7 +57,7 @@ namespace Connector.Tests
             StandIns.WaitFor(() => tunnel.TunnelState == RelayTunnelState.Active);
 
             var bytes = Enumerable.Range(0, 20000).Select(i => (byte)i).ToArray();
-            Assert.Equal(bytes, SendAndReceive(port, bytes));
+            Assert.Equal(bytes, StandIns.SendAndReceive(port, bytes));
             tunnel.Terminate();
             Assert.Equal(RelayTunnelState.Closed, tunnel.TunnelState);
         }

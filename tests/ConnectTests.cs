@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -135,14 +134,7 @@ namespace Connector.Tests
             _ = StartTunnel(second, secondPort, hybridConnectionId, Guid.Parse(UserId), "0000000000000000000000000000000000000000");
             Connect(secondPort).Dispose();
 
-            using var client = Connect(firstPort);
-            var stream = client.GetStream();
-            stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
-            stream.ReadTimeout = 10000;
-            var reply = new byte[3];
-            for (int read = 0, count = 1; read < reply.Length && count > 0; read += count)
-                count = stream.Read(reply, read, reply.Length - read);
-            Assert.Equal(new byte[] { 1, 2, 3 }, reply);
+            Assert.Equal(new byte[] { 1, 2, 3 }, StandIns.SendAndReceive(firstPort, new byte[] { 1, 2, 3 }));
             first.Terminate();
             second.Terminate();
         }

@@ -100,6 +100,22 @@ namespace Connector.Tests
             }
         }
 
+        /// <summary>
+        /// What comes back through a local tunnel port for the bytes sent into it.
+        /// </summary>
+        public static byte[] SendAndReceive(int port, byte[] bytes)
+        {
+            using var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, port);
+            var stream = client.GetStream();
+            stream.Write(bytes, 0, bytes.Length);
+            stream.ReadTimeout = 10000;
+            var reply = new byte[bytes.Length];
+            for (int read = 0, count = 1; read < reply.Length && count > 0; read += count)
+                count = stream.Read(reply, read, reply.Length - read);
+            return reply;
+        }
+
         public async Task<Uri> MakeConnection(object request) => new Uri((string)(await MakeConnectionWithIds(request))["connectorUri"]);
 
         /// <summary>
