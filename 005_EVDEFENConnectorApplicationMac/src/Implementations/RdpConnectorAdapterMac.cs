@@ -34,10 +34,11 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
                 async state =>
                 {
                     var connectionParameters = (RdpConnectionParameters) state;
+                    TunnelCreationResult tunnelCreationResult = null;
 
                     try
                     {
-                        var tunnelCreationResult = await _tunnelConnector.CreateTunnel(new ConnectionRequest
+                        tunnelCreationResult = await _tunnelConnector.CreateTunnel(new ConnectionRequest
                         {
                             ConnectionId = connectionParameters.ConnectionId,
                             DecryptionKey = connectionParameters.DecryptionKey,
@@ -84,14 +85,18 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
                         var excMessage = ConstructExceptionMessage(relayEx);
                         await ServerSideLogginService.ConnectorErrorAsync(relayEx.MachineId, relayEx.UserId,
                             relayEx.HybridConnectionId, excMessage, relayEx.StackTrace, connectionParameters.WebSiteHost).ConfigureAwait(false);
+                        throw;
                     }
                     catch (CredentialsReceiveException crEx)
                     {
                         logger.Error(crEx, $"CredentialsReceiveException");
+                        throw;
                     }
                     catch (Exception ex)
                     {
                         logger.Error(ex, $"Error while establishing RDP connection");
+                        tunnelCreationResult?.RelayTunnel.Terminate();
+                        throw;
                     }
                 },
                 parameters
