@@ -43,9 +43,14 @@ namespace PresentationMac
             passwordFld.Changed += Field_Changed;
             mfaFld.Changed += Field_Changed;
             loginBtn.KeyEquivalent = EnterButtonRepsresentation;
+        }
+
+        public override void ViewDidAppear()
+        {
+            base.ViewDidAppear();
             // The password field takes focus first; the user name is usually filled in already
-            // from the user-check step.
-            passwordFld.BecomeFirstResponder();
+            // from the user-check step. The view has a window only once it appears.
+            View.Window.MakeFirstResponder(passwordFld);
         }
 
         public override void ViewWillAppear()
