@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -15,8 +16,8 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
     internal class RelayTunnel : IAzureRelayTunnel
     {
         private TcpListener _server;
-        private Socket _localClient;
-        private ClientWebSocket _remoteClient;
+        private readonly ConcurrentBag<Socket> _localClients = new ConcurrentBag<Socket>();
+        private readonly ConcurrentBag<ClientWebSocket> _remoteClients = new ConcurrentBag<ClientWebSocket>();
 
         public RelayTunnelState TunnelState { get; private set; }
 
@@ -33,7 +34,7 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
             {
                 var localTcpClient = _server.AcceptTcpClient();
 
-                _localClient = localTcpClient.Client;
+                _localClients.Add(localTcpClient.Client);
 
                 // The relay connection is made before any local data is read, so the RDP client
                 // waits out any connect retries.
@@ -115,7 +116,7 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
                     var clientUri = HybridConnectionUtility.BuildUri(endpoint.Host, endpoint.Port, endpoint.AbsolutePath, endpoint.Query, "connect", Guid.NewGuid().ToString());
                     remoteClient.ConnectAsync(clientUri, new CancellationTokenSource(2500).Token).GetAwaiter().GetResult();
 
-                    _remoteClient = remoteClient;
+                    _remoteClients.Add(remoteClient);
                     return new WebSocketStream(remoteClient);
                 }
                 catch (Exception e)
@@ -140,8 +141,10 @@ namespace FenleLio.Connector.AzureRelay.Tunnel.Implementation.Default
         {
             TunnelState = RelayTunnelState.Closed;
             _server?.Stop();
-            _localClient?.Close();
-            _remoteClient?.Dispose();
+            foreach (var localClient in _localClients)
+                localClient.Close();
+            foreach (var remoteClient in _remoteClients)
+                remoteClient.Dispose();
         }
     }
 }

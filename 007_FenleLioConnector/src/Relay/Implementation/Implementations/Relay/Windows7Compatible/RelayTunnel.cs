@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using FenleLio.Connector.Common;
@@ -14,8 +15,8 @@ namespace FenleLio.Connector.Relay.Implementation.Implementations.Relay.Windows7
     internal class RelayTunnel : IAzureRelayTunnel
     {
         private TcpListener _server;
-        private System.Net.Sockets.Socket _localClient;
-        private WebSocket _relayConnection;
+        private readonly ConcurrentBag<System.Net.Sockets.Socket> _localClients = new ConcurrentBag<System.Net.Sockets.Socket>();
+        private readonly ConcurrentBag<WebSocket> _relayConnections = new ConcurrentBag<WebSocket>();
         public RelayTunnelState TunnelState { get; private set; }
 
         /// <summary>
@@ -31,12 +32,12 @@ namespace FenleLio.Connector.Relay.Implementation.Implementations.Relay.Windows7
             while (true)
             {
                 var localTcpClient = _server.AcceptTcpClient();
-                // Only the most recent client and relay connection are kept, so Terminate closes
-                // just those two.
-                _localClient = localTcpClient.Client;
+                // Every client and relay connection is kept, so Terminate closes them all.
+                _localClients.Add(localTcpClient.Client);
 
-                _relayConnection = PrepareHybridConnectionWebSocket(relayUri, localTcpClient.Client);
-                var state = new RdpSocketState(localTcpClient.GetStream(), _relayConnection);
+                var relayConnection = PrepareHybridConnectionWebSocket(relayUri, localTcpClient.Client);
+                _relayConnections.Add(relayConnection);
+                var state = new RdpSocketState(localTcpClient.GetStream(), relayConnection);
                 // The receive starts on the socket, but OnDataReceiveFromRdp ends it through the
                 // NetworkStream; later reads go through that stream as well.
                 localTcpClient.Client.BeginReceive(state.Buffer, 0, state.Buffer.Length, SocketFlags.None, OnDataReceiveFromRdp, state);
@@ -122,8 +123,10 @@ namespace FenleLio.Connector.Relay.Implementation.Implementations.Relay.Windows7
         {
             TunnelState = RelayTunnelState.Closed;
             _server?.Stop();
-            _localClient?.Close();
-            _relayConnection?.Close();
+            foreach (var localClient in _localClients)
+                localClient.Close();
+            foreach (var relayConnection in _relayConnections)
+                relayConnection.Close();
         }
     }
 }
