@@ -70,8 +70,6 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
 
                         RelayTunnelHolder.AddTunel(tunnelCreationResult.RelayTunnel);
 
-                        RdpSessionConfigurationContext.Stash();
-
                         if (rdpLaunched)
                         {
                             logger.Info($"RDP session launched");
@@ -97,6 +95,12 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
                         logger.Error(ex, $"Error while establishing RDP connection");
                         tunnelCreationResult?.RelayTunnel.Terminate();
                         throw;
+                    }
+                    finally
+                    {
+                        // Cleared on failure too, so a failed app session does not turn the next
+                        // desktop session into that app.
+                        RdpSessionConfigurationContext.Stash();
                     }
                 },
                 parameters

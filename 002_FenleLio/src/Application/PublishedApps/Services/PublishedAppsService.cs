@@ -62,9 +62,9 @@ namespace Application.PublishedApps.Services
         /// <summary>
         /// Steps run in order: the stored password is encrypted on the server, a connector URI is
         /// requested with it, and the URI is parsed into connection parameters. The session context
-        /// is initialised before connecting and stashed only after the connection succeeds. If the
-        /// connection throws, Stash is never called. If encryption fails, an empty string is sent
-        /// as the password hash.
+        /// is initialised before connecting and stashed after the connection succeeds. If the
+        /// connection throws, the connector adapter has already stashed it. If encryption fails,
+        /// an empty string is sent as the password hash.
         /// </summary>
         public async Task StartRdpSession(PublishedAppDto application)
         {
