@@ -20,11 +20,6 @@ namespace EVDEFEN.Connector.Application
             return LogManager.GetLogger(new StackFrame(1, false).GetMethod().DeclaringType.FullName);
         }
 
-        public static Logger GetLogger(string name)
-        {
-            return LogManager.GetLogger(name);
-        }
-
         /// <summary>
         /// Sends every log event to a file in the given folder.
         /// </summary>

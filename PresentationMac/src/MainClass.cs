@@ -20,7 +20,7 @@ namespace PresentationMac {
                     throw e;
                 }
 
-                LogHelper.GetLogger("/Users/developer/Projects/FenlelioWindowsConnector/PresentationMac/Main.cs").Error(e);
+                LogHelper.GetLogger().Error(e);
             }
         }
     }

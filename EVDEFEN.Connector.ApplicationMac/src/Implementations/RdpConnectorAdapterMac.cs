@@ -20,7 +20,7 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
         private readonly IRdpConnectionLauncher _rdpConnectionLauncher;
         private readonly ITunnelConnector _tunnelConnector;
 
-        private static readonly Logger logger = LogHelper.GetLogger($@"/Users/developer/Projects/FenlelioWindowsConnector/Connector.Core/EVDEFEN.Connector.Integration.MacAdapter/Implementations/RdpConnectorAdapterMac.cs");
+        private static readonly Logger logger = LogHelper.GetLogger();
 
         public RdpConnectorAdapterMac(IRdpConnectionLauncher connectionLauncher, ITunnelConnector tunnelConnector)
         {
