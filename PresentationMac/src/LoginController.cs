@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Threading.Tasks;
 using AppKit;
+using Common;
 using Common.Exceptions;
 using Foundation;
 using Infrustucture.Mfa;
@@ -194,7 +195,7 @@ namespace PresentationMac
             _mfaReceiver.StartAsync(
                     Login,
                     code => BeginInvokeOnMainThread(() => mfaFld.StringValue = code),
-                    TimeSpan.FromMinutes(0.5))
+                    TimeSpan.FromMinutes(AppConstants.MfaRequestTimeout))
                     .ContinueWith(
                         tsk =>
                         {
