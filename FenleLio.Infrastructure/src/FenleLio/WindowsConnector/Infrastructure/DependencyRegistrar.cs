@@ -8,8 +8,6 @@ using FenleLio.WindowsConnector.Application.Services.MachinesApi;
 using FenleLio.WindowsConnector.Application.User;
 using Unity;
 using Unity.Lifetime;
-using TGHttpClient = Common.HttpClientProvider;
-using ApiHandler = Application.Services.TGHttpHandler;
 using FenleLio.WindowsConnector.Application.Services;
 using Application.PublishedApps.Services;
 
@@ -27,12 +25,10 @@ namespace FenleLio.WindowsConnector.Infrastructure
 		internal static void RegisterTypes(IUnityContainer container)
 		{
 			// One handler instance is shared by everything that resolves HttpClientHandler.
-			container.RegisterSingleton<HttpClientHandler, ApiHandler>();
-			// This resolves that same singleton, so ISessionManager and HttpClientHandler are one
-			// object. The cast throws InvalidCastException here if ApiHandler does not implement
-			// ISessionManager.
-			container.RegisterInstance<ISessionManager>((ISessionManager)(ApiHandler)container.Resolve<HttpClientHandler>());
-			container.RegisterSingleton<TGHttpClient>();
+			container.RegisterSingleton<HttpClientHandler, TGHttpHandler>();
+			// This resolves that same singleton, so ISessionManager and HttpClientHandler are one object.
+			container.RegisterInstance<ISessionManager>((TGHttpHandler)container.Resolve<HttpClientHandler>());
+			container.RegisterSingleton<HttpClientProvider>();
 			// These are transient registrations, so each resolve builds a new instance.
 			container.RegisterType<ILoginApiService, LoginApiService>();
 			container.RegisterType<IMachinesApiService, MachinesApiService>();
