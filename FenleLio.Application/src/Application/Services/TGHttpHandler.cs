@@ -50,7 +50,7 @@ namespace Application.Services
             // Content-Type sits in the content headers; a response without it passes.
             if(response.Content.Headers.TryGetValues("Content-Type", out var headerValue))
             {
-                return !headerValue.Any(str => str.StartsWith(string.Intern("application/json")));
+                return !headerValue.Any(str => str.StartsWith("application/json"));
             }
             return false;
         }

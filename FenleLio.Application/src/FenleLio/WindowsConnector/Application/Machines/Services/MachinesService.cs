@@ -102,10 +102,9 @@ namespace FenleLio.WindowsConnector.Application.Machines.Services
         /// </summary>
         private void EnsureActiveLimitNotExceeded(List<UserMachineDao> machinesData)
         {
-            int i = 0;
             int activeCount = 0;
 
-            for(; i < machinesData.Count; i++)
+            for (int i = 0; i < machinesData.Count; i++)
             {
                 if (!machinesData[i].IsActive)
                     continue;

@@ -47,7 +47,7 @@ namespace FenleLio.WindowsConnector.Application.Services.LoginApi
             }
             else
             {
-                throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+                throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
             }
         }
 
@@ -72,7 +72,7 @@ namespace FenleLio.WindowsConnector.Application.Services.LoginApi
             }
             else
             {
-                throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+                throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
             }
         }
 
@@ -95,7 +95,7 @@ namespace FenleLio.WindowsConnector.Application.Services.LoginApi
             }
             else
             {
-                throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+                throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
             }
         }
 
@@ -123,7 +123,7 @@ namespace FenleLio.WindowsConnector.Application.Services.LoginApi
             }
             else
             {
-                throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+                throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
             }
         }
 
@@ -139,7 +139,7 @@ namespace FenleLio.WindowsConnector.Application.Services.LoginApi
             }
             else
             {
-                throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+                throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
             }
         }
 

@@ -1,3 +1,4 @@
+using Application.Apps.Models;
 using Application.Helpers;
 using Application.PublishedApps.Models;
 using Common;
@@ -49,7 +50,7 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
             {
                 return JsonConvert.DeserializeObject<List<UserMachineDao>>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             }
-            throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+            throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
         }
 
         public async Task<bool> HasMachines()
@@ -74,7 +75,7 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
             {
                 return JsonConvert.DeserializeObject<List<UserMachineDao>>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             }
-            throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+            throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
         }
 
         public async Task<List<CustomerMachineDao>> LoadCustomerMachines()
@@ -85,7 +86,7 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
             {
                 return JsonConvert.DeserializeObject<List<CustomerMachineDao>>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             }
-            throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+            throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
         }
 
         /// <summary>
@@ -163,7 +164,7 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
             {
                 return JsonConvert.DeserializeObject<List<UserMachineDao>>(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             }
-            throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+            throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
         }
 
         public async Task<List<PublishedAppDto>> LoadAssingedPublishedApps()
@@ -176,12 +177,12 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
                 // string. Disposing the reader closes the stream, which frees the connection.
                 var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
                 using (var reader = new JsonTextReader(new StreamReader(responseStream)))
-                  return (List<PublishedAppDto>)serializer.Deserialize(reader, typeof(List<PublishedAppDto>));
+                  return serializer.Deserialize<List<PublishedAppDto>>(reader);
             }
-            throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+            throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
         }
 
-        public async Task<List<global::Application.Apps.Models.CustomerPublishedAppDto>> LoadCustomerPublishedApps()
+        public async Task<List<CustomerPublishedAppDto>> LoadCustomerPublishedApps()
         {
             var request = new HttpRequestMessage(HttpMethod.Get, "api/MachinesApplications/GetCustomerPublishedApplications");
             var response = await _httpClientProvider.Client.SendAsync(request).ConfigureAwait(false);
@@ -189,9 +190,9 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
             {
                 var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
                 using (var reader = new JsonTextReader(new StreamReader(responseStream)))
-                    return (List<global::Application.Apps.Models.CustomerPublishedAppDto>)serializer.Deserialize(reader, typeof(List<global::Application.Apps.Models.CustomerPublishedAppDto>));
+                    return serializer.Deserialize<List<CustomerPublishedAppDto>>(reader);
             }
-            throw new ApiResponseException(response.StatusCode, response?.ReasonPhrase);
+            throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
         }
     }
 }
