@@ -6,7 +6,7 @@ namespace FenleLio.Connector.Common
     public static class LogHelper
     {
         private static LogFactory _logFactory;
-        private static Logger _relayLoger;
+        private static Logger _relayLogger;
 
         public static void Init(LogFactory logFactory)
         {
@@ -15,7 +15,7 @@ namespace FenleLio.Connector.Common
         
         public static Logger GetLogger()
         {
-            return _relayLoger ?? (_relayLoger = _logFactory.GetLogger("FenleLio.Connector.Relay"));
+            return _relayLogger ?? (_relayLogger = _logFactory.GetLogger("FenleLio.Connector.Relay"));
         }
 
         public static void LogError(this Exception exception)

@@ -19,7 +19,7 @@ namespace PresentationMac
     public partial class LoginController : NSViewController
     {
         public event EventHandler NavBackActivated;
-        const string EnterButtonRepsresentation = "\r";
+        const string EnterButtonRepresentation = "\r";
         Logger _logger;
         IUserService _userService;
         MfaReceiver _mfaReceiver;
@@ -43,7 +43,7 @@ namespace PresentationMac
             userNameFld.Changed += Field_Changed;
             passwordFld.Changed += Field_Changed;
             mfaFld.Changed += Field_Changed;
-            loginBtn.KeyEquivalent = EnterButtonRepsresentation;
+            loginBtn.KeyEquivalent = EnterButtonRepresentation;
         }
 
         public override void ViewDidAppear()

@@ -391,7 +391,7 @@ namespace PresentationMac
 
         private void OnCustomerMachineSelected(MachineDto machineDto)
         {
-            if (!EnsureRdpClientIsIntalled())
+            if (!EnsureRdpClientIsInstalled())
             {
                 return;
             }
@@ -466,7 +466,7 @@ namespace PresentationMac
 
         private void OnUserMachineSelected(MachineDto machineDto)
         {
-            if (!EnsureRdpClientIsIntalled())
+            if (!EnsureRdpClientIsInstalled())
             {
                 return;
             }
@@ -487,7 +487,7 @@ namespace PresentationMac
         #endregion User Machines Distribution
 
         #region Private helpers
-        private bool EnsureRdpClientIsIntalled()
+        private bool EnsureRdpClientIsInstalled()
         {
             // Looks for any application registered for the rdp URL scheme, not for one particular
             // client.

@@ -51,7 +51,7 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
                         var hybridConnectionId = tunnelCreationResult.ConnectionCredentials.HybridConnectionId;
 
                         var rdpSessionConfigurationProvider = new UserRdpConfigurationProvider(connectionParameters.WebSiteHost);
-                        var rdpSesionConfiguration = await rdpSessionConfigurationProvider.ReceiveConfiguration(userId.ToString()).ConfigureAwait(false);
+                        var rdpSessionConfiguration = await rdpSessionConfigurationProvider.ReceiveConfiguration(userId.ToString()).ConfigureAwait(false);
                         logger.Info($"Received RDP configuration");
 
                         if (!string.IsNullOrEmpty(connectionParameters.PublishedAppName))
@@ -65,10 +65,10 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
                             connectionParameters.WebSiteHost,
                             tunnelCreationResult.ConnectionCredentials.Login,
                             tunnelCreationResult.ConnectionCredentials.Password,
-                            rdpSesionConfiguration);
+                            rdpSessionConfiguration);
                         logger.Info($"RDP session launched");
 
-                        RelayTunnelHolder.AddTunel(tunnelCreationResult.RelayTunnel);
+                        RelayTunnelHolder.AddTunnel(tunnelCreationResult.RelayTunnel);
 
                         if (rdpLaunched)
                         {

@@ -11,7 +11,7 @@ namespace EVDEFEN.Connector.Application.Relay.Tunnel
     {
         private static readonly List<IRelayTunnel> Tunnels = new List<IRelayTunnel>();
 
-        public static void AddTunel(IRelayTunnel tunnel)
+        public static void AddTunnel(IRelayTunnel tunnel)
         {
             lock (Tunnels)
             {

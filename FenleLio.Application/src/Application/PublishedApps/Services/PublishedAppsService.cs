@@ -35,7 +35,7 @@ namespace Application.PublishedApps.Services
         {
             try
             {
-                var applications = await _machinesApiService.LoadAssingedPublishedApps();
+                var applications = await _machinesApiService.LoadAssignedPublishedApps();
                 return applications;
             }
             catch (ApiResponseException)

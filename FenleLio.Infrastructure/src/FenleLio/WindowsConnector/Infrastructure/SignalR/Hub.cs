@@ -16,7 +16,7 @@ namespace FenleLio.WindowsConnector.Infrastructure.SignalR
         }
         private const string SignalRHubName = "synchronizationHub";
         private readonly HubConnection _hubConnection;
-        private IHubProxy _hubPoxy;
+        private IHubProxy _hubProxy;
 
         public static async Task<Hub> CreateAsync()
         {
@@ -28,16 +28,16 @@ namespace FenleLio.WindowsConnector.Infrastructure.SignalR
         public async Task RegisterClient(Guid userId)
         {
             // The server receives the user id in its string form.
-            await _hubPoxy.Invoke("registerClient", userId.ToString());
+            await _hubProxy.Invoke("registerClient", userId.ToString());
         }
 
 
         private async Task InitAsync()
         {
-            _hubPoxy = _hubConnection.CreateHubProxy(SignalRHubName);
+            _hubProxy = _hubConnection.CreateHubProxy(SignalRHubName);
             await _hubConnection.Start();
 
-            _hubPoxy.On<string>("onApproveSignIn", OnMfaCodeReceived);
+            _hubProxy.On<string>("onApproveSignIn", OnMfaCodeReceived);
         }
 
         private void OnMfaCodeReceived(string mfa)

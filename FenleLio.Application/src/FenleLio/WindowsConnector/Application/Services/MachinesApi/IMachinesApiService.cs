@@ -20,7 +20,7 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
 
         Task<List<CustomerMachineDao>> LoadCustomerMachines();
 
-        Task<List<PublishedAppDto>> LoadAssingedPublishedApps();
+        Task<List<PublishedAppDto>> LoadAssignedPublishedApps();
 
         Task<List<CustomerPublishedAppDto>> LoadCustomerPublishedApps();
 

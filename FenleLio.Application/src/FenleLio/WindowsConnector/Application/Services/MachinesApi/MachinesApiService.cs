@@ -167,7 +167,7 @@ namespace FenleLio.WindowsConnector.Application.Services.MachinesApi
             throw new ApiResponseException(response.StatusCode, response.ReasonPhrase);
         }
 
-        public async Task<List<PublishedAppDto>> LoadAssingedPublishedApps()
+        public async Task<List<PublishedAppDto>> LoadAssignedPublishedApps()
         {
             var request = new HttpRequestMessage(HttpMethod.Get, "api/MachinesApplications/GetAssignedPublishedApplications");
             var response = await _httpClientProvider.Client.SendAsync(request).ConfigureAwait(false);
