@@ -62,9 +62,8 @@ namespace PresentationMac
         /// </summary>
         partial void copy(NSObject sender)
         {
-            if (AppKit.NSApplication.SharedApplication.MainWindow.FirstResponder is NSTextView)
+            if (AppKit.NSApplication.SharedApplication.MainWindow.FirstResponder is NSTextView tv)
             {
-                var tv = AppKit.NSApplication.SharedApplication.MainWindow.FirstResponder as NSTextView;
                 if (tv.Class.Name != "NSSecureTextView")
                 {
                     if (tv.SelectedRange.Length > 0)
@@ -86,9 +85,8 @@ namespace PresentationMac
         /// </summary>
         partial void cut(NSObject sender)
         {
-            if (AppKit.NSApplication.SharedApplication.MainWindow.FirstResponder is NSTextView)
+            if (AppKit.NSApplication.SharedApplication.MainWindow.FirstResponder is NSTextView tv)
             {
-                var tv = AppKit.NSApplication.SharedApplication.MainWindow.FirstResponder as NSTextView;
                 if (tv.Class.Name != "NSSecureTextView")
                 {
                     if (tv.SelectedRange.Length > 0)
@@ -116,10 +114,9 @@ namespace PresentationMac
             var nsString = new NSString(NSPasteboard.GeneralPasteboard.GetDataForType(NSPasteboard.NSStringType)?.ToString() ?? string.Empty);
             if (!string.IsNullOrEmpty(nsString))
             {
-                if (AppKit.NSApplication.SharedApplication.MainWindow.FirstResponder is NSTextView)
+                if (AppKit.NSApplication.SharedApplication.MainWindow.FirstResponder is NSTextView tv)
                 {
-                    var tv = AppKit.NSApplication.SharedApplication.MainWindow.FirstResponder as NSTextView;
-                    tv.InsertText(new NSString(nsString));
+                    tv.InsertText(nsString);
                 }
             }
         }

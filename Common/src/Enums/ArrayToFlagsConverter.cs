@@ -41,7 +41,7 @@ namespace Common.Enums
             // Each set bit is turned back into its own member name. For example, 6 is "110" in
             // binary, reversed to "011". Indices 1 and 2 give 2 and 4, so the output is
             // ["mspadmin","SpTechAdmin"]. A value of 0 writes an empty array.
-            var arr = Convert.ToString((int)Convert.ChangeType((TEnum)value, typeof(int)), 2)
+            var arr = Convert.ToString((int)Convert.ChangeType(value, typeof(int)), 2)
                             .Reverse()
                             .Select((c, i) => new { C = c, I = i })
                             .Where(v => v.C != '0')

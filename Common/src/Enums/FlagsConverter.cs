@@ -30,12 +30,11 @@ namespace Common.Enums
             // 8 | 256 = 264.
             foreach (var item in array.Values<string>())
             {
-                var numValue = Convert.ToInt32((TEnum)Enum.Parse(objectType, item));
-                result |= numValue;
+                result |= Convert.ToInt32(Enum.Parse(objectType, item));
             }
 
             // An empty array gives 0, which is none.
-            return (TEnum)Enum.ToObject(objectType, result);
+            return Enum.ToObject(objectType, result);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

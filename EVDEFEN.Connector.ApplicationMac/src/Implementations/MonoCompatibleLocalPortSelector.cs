@@ -10,9 +10,8 @@ namespace EVDEFEN.Connector.ApplicationMac.Implementations
 
         public int GetAvailablePort(int? startFrom = 1000)
         {
-            var from = startFrom.Value;
             int freePort;
-            for (var port = from; ; ++port)
+            for (var port = startFrom.Value; ; ++port)
             {
                 freePort = port;
                 try
