@@ -33,12 +33,12 @@ namespace Application.User
 
         private static readonly Logger logger = LogHelper.GetLogger();
 
-        public UserService(ILoginApiService loginApiService, ICredentialsManager credentialsManager, HttpClientProvider clientHandler, ISessionManager sessionManager)
+        public UserService(ILoginApiService loginApiService, ICredentialsManager credentialsManager, HttpClientProvider clientProvider, ISessionManager sessionManager)
         {
             _loginApiService = loginApiService;
             _credentialsManager = credentialsManager;
             this.sessionManager = sessionManager;
-            _httpClientProvider = clientHandler;
+            _httpClientProvider = clientProvider;
         }
 
         /// <summary>
